@@ -1,0 +1,11 @@
+namespace IXVEVO.SUDFClient.Common
+{
+    public enum FileLoadResult
+    {
+        Successful,
+        NotExist,
+        LoadFailed,
+        WrongSignature,
+        ExtractFailed
+    }
+}

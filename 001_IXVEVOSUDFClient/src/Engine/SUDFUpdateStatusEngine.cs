@@ -1,0 +1,169 @@
+using IXVEVO.SUDFClient.Common;
+using IXVEVO.SUDFClient.Model;
+using IXVEVO.SUDFClient.Report;
+using IXVEVO.SUDFClient.ScanParams;
+using IXVEVO.SUDFClient.Task;
+using System;
+using System.ComponentModel;
+
+namespace IXVEVO.SUDFClient.Engine
+{
+    /// <summary>
+    /// Perform what actions to check out SUDFC update status.
+    /// </summary>
+    internal class SUDFUpdateStatusEngine : IEngine
+    {
+        #region Members
+        private bool _isCancelled;
+        private ITask _detectUpdateTask;
+        private int pos;
+        private double weight = 1;
+        private DateTime _startTime;
+
+        #endregion
+
+        #region Events
+
+        public event EventHandler<ScanProgressChangedEventArgs> ScanProgressChanged;
+
+        public event EventHandler<ScanCompletedEventArgs> ScanCompleted;
+
+        #endregion
+
+        #region Constructor
+
+        /// <summary>
+        /// Constructor.
+        /// </summary>
+        public SUDFUpdateStatusEngine()
+        {
+            _detectUpdateTask = new DetectSUDFUpdateTask();
+            _detectUpdateTask.RunCompleted += _detectUpdateTask_RunCompleted;
+            _detectUpdateTask.RunProgressChanged += _detectUpdateTask_RunProgressChanged;
+        }
+
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Report progress changed
+        /// </summary>
+        /// <param name="sender">sender object</param>
+        /// <param name="e">arguments passed</param>
+        private void _detectUpdateTask_RunProgressChanged(object sender,
+                                                          ScanProgressChangedEventArgs e)
+        {
+            int percentage = (int)(pos + e.ProgressPercentage * weight);
+            ReportProgressChanged(e.ScanEventDetails, percentage, e.UserState);
+        }
+
+        /// <summary>
+        /// Cancel current scan task.
+        /// </summary>
+        public void Cancel()
+        {
+            if (_isCancelled)
+            {
+                return;
+            }
+            _isCancelled = true;
+
+            if (_detectUpdateTask != null)
+            {
+                _detectUpdateTask.Cancel();
+            }
+        }
+
+        /// <summary>
+        /// Start an aynchorous scan.
+        /// </summary>
+        /// <param name="sudfParams">parameter passed in.</param>
+        public void StartAsync(IParams sudfParams)
+        {
+            WebUtil.ClearWebProxy();
+            _startTime = DateTime.Now;
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += Worker_DoWork;
+            worker.RunWorkerAsync(sudfParams);
+        }
+
+        /// <summary>
+        /// Scan worker
+        /// </summary>
+        /// <param name="sender">sender object</param>
+        /// <param name="e">arguments passed</param>
+        private void Worker_DoWork(object sender,
+                                   DoWorkEventArgs e)
+        {
+            IParams sudfparams = e.Argument as IParams;
+            Scan(sudfparams);
+        }
+
+        /// <summary>
+        /// Perform the scanning
+        /// </summary>
+        /// <param name="sudfParams">parameter passing in</param>
+        private void Scan(IParams sudfParams)
+        {
+            if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage("", DebugLog.IndentType.None);
+            }
+
+            if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage("--------------------State scan for updates is starting--------------------", DebugLog.IndentType.None);
+            }
+
+            // Perform the job to check SUDF updates.
+            ReportProgressChanged("[1] - [Active Check launch]", 0, null);
+            ReportProgressChanged("[2] - [Check for updates]", 0, true);
+            ReportProgressChanged("[3] - [Collecting standard inventory]", 0, true);
+            ReportProgressChanged("[4] - [Detecting SysID objects]", 0, true);
+            _detectUpdateTask.Run(sudfParams);
+        }
+
+        /// <summary>
+        /// Got the final result.
+        /// </summary>
+        /// <param name="sender">sender object</param>
+        /// <param name="e">arguments passed</param>
+        private void _detectUpdateTask_RunCompleted(object sender,
+                                                    ScanCompletedEventArgs e)
+        {
+            Exception error = null;
+            if (e.Error != null)
+            {
+                error = new Exception("Detection task failed." + e.Error?.ToString());
+            }
+            if (DebugLog.IsDebug)
+            {
+                DebugLog.LogDebugMessage("--------------------Scan for updates Finished--------------------", DebugLog.IndentType.None);
+            }
+            ReportProgressChanged("[5] - [End of the process]", 100, error == null);
+            Session.Instance.ScanTime = ((int)(DateTime.Now - _startTime).TotalSeconds).ToString();
+            ScanCompletedEventArgs args = new ScanCompletedEventArgs(error, _isCancelled, e.UserState);
+            ScanCompleted?.Invoke(null, args);
+        }
+
+        /// <summary>
+        /// Create and fire the progress change event
+        /// </summary>
+        /// <param name="details">change details</param>
+        /// <param name="progressPercentage">progress percentage</param>
+        /// <param name="lastStepStatus">last step status</param>
+        private void ReportProgressChanged(string details,
+                                           int progressPercentage,
+                                           object lastStepStatus)
+        {
+            ScanProgressChangedEventArgs args = new ScanProgressChangedEventArgs(details, progressPercentage, lastStepStatus);
+            if (ScanProgressChanged != null)
+            {
+                ScanProgressChanged(null, args);
+            }
+        }
+
+        #endregion
+    }
+}
