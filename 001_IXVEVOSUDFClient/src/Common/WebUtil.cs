@@ -285,7 +285,7 @@ namespace IXVEVO.SUDFClient.Common
                 HttpWebRequest webRequest = null;
                 CancellationTokenSource cts = new CancellationTokenSource();
                 CancellationToken ct = cts.Token;
-                var WebPostTask = Task.Factory.StartNew(() =>
+                var WebPostTask = System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("[Info]In WebPost, the retry=" + retry.ToString());

@@ -151,7 +151,7 @@ namespace IXVEVO.SUDFClient.Engine
             List<IScanResult> availableUpdatesList = new List<IScanResult>();
             if (results != null)
             {
-                availableUpdatesList = results.FindAll(o => ((SUDFUpdateResult)o).Status == UpdateStatus.Available) ?? new List<IScanResult>();
+                availableUpdatesList = results.FindAll(o => ((SUDFUpdateResult)o).Status == (int)InstallStatus.Available) ?? new List<IScanResult>();
             }
 
             // Create and fire customized event

@@ -1,0 +1,8 @@
+namespace IXVEVO.SUDFClient.Common
+{
+    internal enum ScanModeEnum
+    {
+        Manual,
+        Auto
+    }
+}

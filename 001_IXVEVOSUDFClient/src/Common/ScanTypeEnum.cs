@@ -1,0 +1,8 @@
+namespace IXVEVO.SUDFClient.Common
+{
+    internal enum ScanTypeEnum
+    {
+        Update,
+        Custom
+    }
+}

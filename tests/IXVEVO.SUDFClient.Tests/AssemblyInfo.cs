@@ -1,0 +1,4 @@
+using Xunit;
+
+// The library keeps static state (session, scan settings, registry).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
