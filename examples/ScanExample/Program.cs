@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using IXVEVO.SUDFClient;
+using IXVEVO.SUDFClient.Common;
 using IXVEVO.SUDFClient.Model;
 using IXVEVO.SUDFClient.ScanParams;
 using IXVEVO.SUDFClient.ScanResult;
@@ -67,7 +68,7 @@ internal static class Program
         foreach (var r in results ?? new List<IScanResult>())
         {
             if (r is SUDFUpdateResult u)
-                Console.WriteLine($"{u.GUID}  {u.Title}  {u.Version}  Status={u.Status}");
+                Console.WriteLine($"{u.GUID}  {u.Title}  {u.Version}  Status={(InstallStatus)u.Status}");
             else if (r is SwlsObject p)
                 Console.WriteLine($"{p.GUID}  {p.Title}  {p.Version}  Status={p.Status}");
         }

@@ -26,7 +26,7 @@ def get_updates(catalog, req):
         return {"Sequence": 0, "Updates": [], "FaultItemList": fault("SysId")}
     updates = [{k: v for k, v in u.items() if k not in CATALOG_ONLY}
                for u in catalog.get("Updates", [])
-               if req["SysId"] in u.get("SysIds", []) and u.get("OS", req.get("OS")) == req.get("OS")]
+               if req["SysId"] in u.get("SysIds", []) and ("OS" not in u or u["OS"] == req.get("OS"))]
     return {"Sequence": 0, "Updates": updates, "FaultItemList": []}
 
 

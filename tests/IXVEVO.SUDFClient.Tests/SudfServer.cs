@@ -12,31 +12,29 @@ namespace IXVEVO.SUDFClient.Tests
     /// </summary>
     public static class SudfServer
     {
-        private static Process _server;
-
-        public static string Catalog { get; private set; }
+        private static Process _shell;
 
         public static void EnsureStarted()
         {
             lock (typeof(SudfServer))
             {
-                if (_server != null)
+                if (_shell != null)
                     return;
                 string dir = AppDomain.CurrentDomain.BaseDirectory;
                 while (!File.Exists(Path.Combine(dir, "stubs", "sudf-server", "server.py")))
                     dir = Path.GetDirectoryName(dir.TrimEnd('/'));
                 string stub = Path.Combine(dir, "stubs", "sudf-server");
-                Catalog = Path.Combine(stub, "catalog.json");
-                var info = new ProcessStartInfo("python3", $"\"{Path.Combine(stub, "server.py")}\" --port 0 --catalog \"{Catalog}\"")
+                // The shell stops the server when this process ends and so closes the shell's stdin.
+                _shell = Process.Start(new ProcessStartInfo("sh",
+                    $"-c 'python3 \"$0\" --port 0 --catalog \"$1\" & read _; kill $!' \"{stub}/server.py\" \"{stub}/catalog.json\"")
                 {
                     UseShellExecute = false,
+                    RedirectStandardInput = true,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
-                };
-                _server = Process.Start(info);
-                _server.BeginErrorReadLine();
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (!_server.HasExited) _server.Kill(); };
-                string line = _server.StandardOutput.ReadLine(); // "listening on http://127.0.0.1:PORT"
+                });
+                _shell.BeginErrorReadLine();
+                string line = _shell.StandardOutput.ReadLine(); // "listening on http://127.0.0.1:PORT"
                 string port = line.Substring(line.LastIndexOf(':') + 1);
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\IXVEVO\DeviceUpdateTest", "ServerHost", $"http://127.0.0.1:{port}/v3");
             }

@@ -681,7 +681,7 @@ namespace IXVEVO.SUDFClient.Common
             }
             finally
             {
-                Marshal.ZeroFreeGlobalAllocUnicode(stringPtr);
+                if (stringPtr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocUnicode(stringPtr);
             }
         }
         internal static ulong GetFileSizeFromServer(string RemoteFileUrl, out bool hasSSLError, bool validateSSL = false)
