@@ -94,6 +94,17 @@ namespace IXVEVO.SUDFClient.Tests
         }
 
         [Fact]
+        public void ScanUpdateStatusAsync_ThrowingProgressHandler_CompletesWithAnError()
+        {
+            var manager = new ScanManager();
+            manager.ScanProgressChanged += (s, e) => throw new System.InvalidOperationException("handler failed");
+
+            var e2 = Machine.Scan(m => m.ScanUpdateStatusAsync(new CustomScanParams()), manager);
+
+            Assert.Equal("handler failed", e2.Error.Message);
+        }
+
+        [Fact]
         public void MissingMeta_GivesU4AndAnError()
         {
             Machine.Reset();

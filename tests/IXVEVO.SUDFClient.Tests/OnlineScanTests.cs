@@ -82,6 +82,14 @@ namespace IXVEVO.SUDFClient.Tests
         }
 
         [Fact]
+        public void ScanPrinterUpdateAsync_NotPrinterParams_CompletesWithAnError()
+        {
+            var e = Machine.Scan(m => m.ScanPrinterUpdateAsync(new SUDFParams { SysId = "8A7E" }));
+
+            Assert.NotNull(e.Error);
+        }
+
+        [Fact]
         public void Cancel_StopsTheScan_AndTheNextScanRuns()
         {
             var cancelled = new ManualResetEventSlim();

@@ -27,6 +27,8 @@ namespace IXVEVO.SUDFClient.Tests
             Assert.DoesNotContain("plain-value", File.ReadAllText(file, System.Text.Encoding.Unicode));
             Assert.Equal("{\"key\":\"plain-value-ü\"}", tool.DecryptFile(file));
             Assert.Equal(string.Empty, tool.DecryptFile(file + ".missing"));
+            File.WriteAllBytes(file, System.Text.Encoding.Unicode.GetBytes("not protected"));
+            Assert.Equal(string.Empty, tool.DecryptFile(file));
         }
 
         [Fact]
@@ -94,6 +96,7 @@ namespace IXVEVO.SUDFClient.Tests
 
             Assert.True(FileValidator.VerifyFilePath(allowed + "\\sp1.exe"));
             Assert.False(FileValidator.VerifyFilePath("/var/tmp/sp1.exe"));
+            Assert.False(FileValidator.VerifyFilePath(allowed + "Old\\sp1.exe"));
             Assert.False(FileValidator.VerifyFilePath(allowed + "\\..\\sp1.exe"));
             Assert.False(FileValidator.VerifyFilePath("IXVEVO\\HPX Support\\sp1.exe"));
         }

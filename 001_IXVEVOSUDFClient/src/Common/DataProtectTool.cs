@@ -117,6 +117,7 @@ namespace IXVEVO.SUDFClient.Common
                 }
                 if (plaintext != null && plaintext.Length > 0)
                 {
+                    key.Close();
                     return Encoding.Unicode.GetString(plaintext);
                 }
                 key.Close();
@@ -276,7 +277,7 @@ namespace IXVEVO.SUDFClient.Common
             catch (Exception ex)
             {
                 if (DebugLog.IsDebug)DebugLog.LogDebugMessage("[Exception]Exception in DecryptDataFromStream: " + ex.Message, DebugLog.IndentType.None);
-                return inBuffer;
+                throw;
             }
 
             return outBuffer;

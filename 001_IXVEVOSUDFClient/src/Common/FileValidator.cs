@@ -27,7 +27,7 @@ namespace IXVEVO.SUDFClient.Common
             };
             foreach (String allowFolder in allowDriveFolders)
             {
-                if (fileName.ToLowerInvariant().StartsWith(allowFolder.ToLowerInvariant()))
+                if (fileName.ToLowerInvariant().StartsWith(allowFolder.ToLowerInvariant() + "\\"))
                 {
                     //valid
                     return true;

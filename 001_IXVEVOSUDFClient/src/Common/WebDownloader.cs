@@ -226,7 +226,7 @@ namespace IXVEVO.SUDFClient.Common
             }
             #endregion
 
-            if (!this.isValidLocalFile())
+            if (this._downloadStatus == DownloadStatusType.Downloaded && !this.isValidLocalFile())
             {
                 this._downloadStatus = DownloadStatusType.SignatureError;
             }
@@ -286,7 +286,7 @@ namespace IXVEVO.SUDFClient.Common
             {
                 if (size > 0)
                 {
-                    if (_downloadSize == 0 && size != uint.MaxValue)
+                    if (_downloadSize == 0 && size != ulong.MaxValue)
                     {
                         _downloadSize = size;
                         if (OnDownloadSizeRetrieved != null)
@@ -574,25 +574,29 @@ namespace IXVEVO.SUDFClient.Common
                         DebugLog.LogDebugMessage("[Exception]Exception initiating download: " + ex.Message);
                     }
                     this._downloadStatus = DownloadStatusType.Failed;
-                    if (this.OnDownloadComplete != null)
+                    if (this.OnDownloadError != null)
                     {
-                        this.OnDownloadComplete(this, null);
+                        this.OnDownloadError(this, null);
                     }
+                    _isDownloading = false;
                 }
             }
         }
 
         private void jobTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            try
-            {
-                _BITSCount++;
+            _BITSCount++;
 
-                if (this.TimerSync)
+            lock (_objLock)
+            {
+                if (_timerSync)
                     return;
 
-                this.TimerSync = true;
+                _timerSync = true;
+            }
 
+            try
+            {
                 if (_transferType == 0)
                 {
                     BG_JOB_STATE BITSStatus = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
@@ -605,7 +609,7 @@ namespace IXVEVO.SUDFClient.Common
                         }
                         else
                         {
-                            BITSStatus = BG_JOB_STATE.BG_JOB_STATE_ERROR;
+                            BITSStatus = _downloadStatus == DownloadStatusType.Cancelled ? BG_JOB_STATE.BG_JOB_STATE_CANCELLED : BG_JOB_STATE.BG_JOB_STATE_ERROR;
                         }
                             
                     }
@@ -633,6 +637,7 @@ namespace IXVEVO.SUDFClient.Common
                     {
                         _errorCode = "-2";
                             _downloadStatus  = DownloadStatusType.Cancelled;
+                        this.RaiseCompletionEvent();
                     }
                     else if (_downloadJob != null)
                     {                        
@@ -641,6 +646,7 @@ namespace IXVEVO.SUDFClient.Common
                             case BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED:
                                 try
                                 {
+                                    _downloadJob.GetProgress(out _downloadJobProgess);
                                     SetDownloadProgress(_downloadJobProgess.BytesTotal, _downloadJobProgess.BytesTotal, true);
                                     _downloadJob.Complete();
                                     this._downloadStatus = DownloadStatusType.Downloaded;

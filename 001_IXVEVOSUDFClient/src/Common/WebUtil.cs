@@ -204,6 +204,8 @@ namespace IXVEVO.SUDFClient.Common
                     string stQuery = "ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + deviceId + "'} where AssocClass = Win32_LogicalDiskToPartition";
                     ObjectQuery oq = new ObjectQuery(stQuery);
                     query.Query = oq;
+                    if (queryCollection != null)
+                        queryCollection.Dispose();
                     queryCollection = query.Get();
                     foreach (ManagementObject mo1 in queryCollection)
                     {

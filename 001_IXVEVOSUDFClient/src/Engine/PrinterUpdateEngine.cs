@@ -127,7 +127,14 @@ namespace IXVEVO.SUDFClient.Engine
                                    DoWorkEventArgs e)
         {
             _params = e.Argument as IParams;
-            Scan(_params);
+            try
+            {
+                Scan(_params);
+            }
+            catch (Exception ex)
+            {
+                FireCompletedEvent(ex, null);
+            }
         }
 
         /// <summary>
@@ -197,8 +204,8 @@ namespace IXVEVO.SUDFClient.Engine
             _downloadError = e.Error;
             if (!_isCancelled)
             {
-                ReportProgressChanged("[3] - [Collecting standard inventory]", 10, _downloadError == null);
-                ReportProgressChanged("[4] - [Detecting SysID objects]", 10, true);
+                ReportProgressChanged("[3] - [Collecting standard inventory]", 15, _downloadError == null);
+                ReportProgressChanged("[4] - [Detecting SysID objects]", 15, true);
                 _detectUpdateTask.Run(_params);
             }
             else

@@ -99,7 +99,14 @@ namespace IXVEVO.SUDFClient.Engine
                                    DoWorkEventArgs e)
         {
             IParams sudfParams = e.Argument as IParams;
-            Scan(sudfParams);
+            try
+            {
+                Scan(sudfParams);
+            }
+            catch (Exception ex)
+            {
+                ScanCompleted?.Invoke(null, new ScanCompletedEventArgs(ex, _isCancelled, null));
+            }
         }
 
         /// <summary>

@@ -72,7 +72,14 @@ namespace IXVEVO.SUDFClient.Engine
 
     private void Worker_DoWork(object sender, DoWorkEventArgs e)
     {
-      this.Scan(e.Argument as IParams);
+      try
+      {
+        this.Scan(e.Argument as IParams);
+      }
+      catch (Exception ex)
+      {
+        this.FireCompletedEvent(ex, (object) null);
+      }
     }
 
     private void Scan(IParams sudfParams)

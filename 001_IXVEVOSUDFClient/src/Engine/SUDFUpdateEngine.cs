@@ -109,7 +109,14 @@ namespace IXVEVO.SUDFClient.Engine
                                    DoWorkEventArgs e)
         {
             IParams sudfParams = e.Argument as IParams;
-            Scan(sudfParams);
+            try
+            {
+                Scan(sudfParams);
+            }
+            catch (Exception ex)
+            {
+                FireCompletedEvent(ex, null);
+            }
         }
 
         /// <summary>
@@ -151,8 +158,8 @@ namespace IXVEVO.SUDFClient.Engine
             _downloadError = e.Error;
             if (!_isCancelled)
             {
-                ReportProgressChanged("[3] - [Collecting standard inventory]", 10, _downloadError == null);
-                ReportProgressChanged("[4] - [Detecting SysID objects]", 10, true);
+                ReportProgressChanged("[3] - [Collecting standard inventory]", 15, _downloadError == null);
+                ReportProgressChanged("[4] - [Detecting SysID objects]", 15, true);
                 CustomScanParams customParmas = new CustomScanParams();
                 customParmas.SysId = SharedCommon.SysId;
                 _detectUpdateTask.Run(customParmas);

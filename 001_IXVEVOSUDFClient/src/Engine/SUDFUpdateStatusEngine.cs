@@ -97,7 +97,14 @@ namespace IXVEVO.SUDFClient.Engine
                                    DoWorkEventArgs e)
         {
             IParams sudfparams = e.Argument as IParams;
-            Scan(sudfparams);
+            try
+            {
+                Scan(sudfparams);
+            }
+            catch (Exception ex)
+            {
+                ScanCompleted?.Invoke(null, new ScanCompletedEventArgs(ex, _isCancelled, null));
+            }
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace IXVEVO.SUDFClient.Report
                     }
                     if (!string.IsNullOrEmpty(errors))
                     {
-                        postArgs.Append("&Error=" + HttpUtility.HtmlEncode(errors));
+                        postArgs.Append("&Error=" + HttpUtility.UrlEncode(errors));
                     }
 
                     if (DebugLog.IsDebug)

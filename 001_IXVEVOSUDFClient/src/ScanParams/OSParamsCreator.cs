@@ -112,7 +112,7 @@ namespace IXVEVO.SUDFClient.ScanParams
                         if (string.IsNullOrEmpty(key))
                         {
                             temp = string.Empty;
-
+                            break;
                         }
                         else
                         {

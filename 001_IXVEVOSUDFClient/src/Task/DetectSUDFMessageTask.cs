@@ -38,6 +38,7 @@ namespace IXVEVO.SUDFClient.Task
         if (DebugLog.IsDebug)
           DebugLog.LogDebugMessage("[Message]Cancel SUDF message detect task.", DebugLog.IndentType.None);
         this._isCancelled = true;
+        this.CloseTimer();
         ScanCompletedEventArgs e = new ScanCompletedEventArgs((Exception) null, this._isCancelled, (object) null);
         if (this.RunCompleted == null)
           return;
@@ -70,6 +71,7 @@ namespace IXVEVO.SUDFClient.Task
             this._timeOutTimer = new System.Timers.Timer();
             this._timeOutTimer.Interval = (double) (SharedCommon.ScanMode == ScanModeEnum.Manual ? 300000 : 600000);
             this._timeOutTimer.Elapsed += new ElapsedEventHandler(this._timeOutTimer_Elapsed);
+            this._timeOutTimer.Start();
             if (DebugLog.IsDebug)
               DebugLog.LogDebugMessage("[Message]Set Detection timeout: " + (object) this._timeOutTimer.Interval, DebugLog.IndentType.None);
             List<SUDFMessage> SUDFLibraryList = messagesResponse.Messages.FindAll((Predicate<SUDFMessage>) (o => !SharedCommon.IsCommonResource(o)));
@@ -101,6 +103,7 @@ namespace IXVEVO.SUDFClient.Task
       }
       if (ex == null)
         return;
+      this.CloseTimer();
       lock (DetectSUDFMessageTask._objLock)
       {
         this._error = ex;
@@ -172,6 +175,7 @@ namespace IXVEVO.SUDFClient.Task
             if (this._isCancelled)
               break;
             int currentIndex = index * num + j + 1;
+            int slot = j;
             if (DebugLog.IsDebug)
               DebugLog.LogDebugMessage("[Message]" + (object) currentIndex + " is detecting.", DebugLog.IndentType.None);
             if (currentIndex <= messageLibrary.Count)
@@ -193,7 +197,7 @@ namespace IXVEVO.SUDFClient.Task
                 {
                   try
                   {
-                    Thread.Sleep(TimeSpan.FromMilliseconds((double) (50 * j)));
+                    Thread.Sleep(TimeSpan.FromMilliseconds((double) (50 * slot)));
                     SUDFMessage message1 = messageObj as SUDFMessage;
                     MessageDetector messageDetector = new MessageDetector();
                     DetedtionResult detedtionResult = messageDetector.ValidateSUDFMessageAsync(message1);
@@ -201,7 +205,8 @@ namespace IXVEVO.SUDFClient.Task
                     {
                       if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("[Message]Add detect result " + message1.Title, DebugLog.IndentType.None);
-                      detectResult.Add((IXVEVO.SUDFClient.ScanResult.SUDFMessageResult)new SUDFMessageResult(message1));
+                      lock (DetectSUDFMessageTask._objLock)
+                        detectResult.Add((IXVEVO.SUDFClient.ScanResult.SUDFMessageResult)new SUDFMessageResult(message1));
                     }
                     else if (detedtionResult == DetedtionResult.Exception)
                       this._hasDetectionException = true;
@@ -266,6 +271,7 @@ namespace IXVEVO.SUDFClient.Task
         if (DebugLog.IsDebug)
           DebugLog.LogDebugMessage("[Message]All detection finished", DebugLog.IndentType.None);
         this._isRunning = false;
+        this.CloseTimer();
         this.ReportProgressChanged("End detect SUDF messages.", 100);
         if (this._hasDetectionException)
           Session.Instance.Error.Add("M_1");
@@ -273,15 +279,17 @@ namespace IXVEVO.SUDFClient.Task
           DebugLog.LogDebugMessage("[Message]Detect SUDF message task finished", DebugLog.IndentType.None);
         ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult);
         Session.Instance.MsgCount = this._detectionResult.Count.ToString();
-        if (this.RunCompleted == null)
+        if (this.RunCompleted == null || this._isCancelled)
           return;
         this.RunCompleted((object) this, completedEventArgs);
       }
       else
       {
-        if (!DebugLog.IsDebug)
-          return;
-        DebugLog.LogDebugMessage("[Message]No messages need to be detected.", DebugLog.IndentType.None);
+        if (DebugLog.IsDebug)
+          DebugLog.LogDebugMessage("[Message]No messages need to be detected.", DebugLog.IndentType.None);
+        this._isRunning = false;
+        this.CloseTimer();
+        this.RunCompleted?.Invoke((object) this, new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult));
       }
     }
 
@@ -301,15 +309,19 @@ namespace IXVEVO.SUDFClient.Task
           if (DebugLog.IsDebug)
             DebugLog.LogDebugMessage("[Message]Guid=" + guid, DebugLog.IndentType.None);
           SUDFMessage message = messageLibrary.Find((Predicate<SUDFMessage>) (o => o.Guid.Equals(guid, StringComparison.InvariantCultureIgnoreCase)));
+          if (message == null)
+            continue;
           taskList.Add(System.Threading.Tasks.Task.Run((Action) (() =>
           {
             DetedtionResult detedtionResult = detector.ValidateSUDFMessageAsync(message);
-            this._runningDetections.Remove(message.DetectExe);
+            lock (DetectSUDFMessageTask._objLock)
+              this._runningDetections.Remove(message.DetectExe);
             if (detedtionResult == DetedtionResult.Pass)
             {
               if (DebugLog.IsDebug)
                 DebugLog.LogDebugMessage("[Message]Add detect result " + message.Title, DebugLog.IndentType.None);
-              this._detectionResult.Add((IScanResult) new SUDFMessageResult(message));
+              lock (DetectSUDFMessageTask._objLock)
+                this._detectionResult.Add((IScanResult) new SUDFMessageResult(message));
             }
             else
             {
@@ -321,6 +333,7 @@ namespace IXVEVO.SUDFClient.Task
         }
         System.Threading.Tasks.Task.WaitAll(taskList.ToArray(), 60000);
         this._isRunning = false;
+        this.CloseTimer();
         this.ReportProgressChanged("End detect SUDF messages.", 100);
         if (this._hasDetectionException)
           Session.Instance.Error.Add("M_1");
@@ -328,15 +341,17 @@ namespace IXVEVO.SUDFClient.Task
           DebugLog.LogDebugMessage("[Message]Detect SUDF message task finished", DebugLog.IndentType.None);
         ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult);
         Session.Instance.MsgCount = this._detectionResult.Count.ToString();
-        if (this.RunCompleted == null)
+        if (this.RunCompleted == null || this._isCancelled)
           return;
         this.RunCompleted((object) this, completedEventArgs);
       }
       else
       {
-        if (!DebugLog.IsDebug)
-          return;
-        DebugLog.LogDebugMessage("[Message]No message need to be detected.", DebugLog.IndentType.None);
+        if (DebugLog.IsDebug)
+          DebugLog.LogDebugMessage("[Message]No message need to be detected.", DebugLog.IndentType.None);
+        this._isRunning = false;
+        this.CloseTimer();
+        this.RunCompleted?.Invoke((object) this, new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult));
       }
     }
 

@@ -98,6 +98,15 @@ internal class DownloadPrinterUpdateTask : ITask
 						}
 					}
 					Session.Instance.Error.Add("U_7:" + text);
+					exception = new Exception("The web service returns error: " + text);
+				}
+				else if (getPrinterUpdatesResponse == null)
+				{
+					if (DebugLog.IsDebug)
+					{
+						DebugLog.LogDebugMessage("[Exception]The web service returns an invalid response.");
+					}
+					exception = new Exception("The web service returns an invalid response.");
 				}
 				else
 				{

@@ -42,10 +42,13 @@ namespace IXVEVO.SUDFClient.Task
                 _isCancelled = true;
                 if (_currentDownloaderCache != null)
                 {
-                    foreach (WebDownloader current in _currentDownloaderCache)
+                    lock (_objLock)
                     {
-                        current.CancelDownload();
-                        current.Dispose();
+                        foreach (WebDownloader current in _currentDownloaderCache)
+                        {
+                            current.CancelDownload();
+                            current.Dispose();
+                        }
                     }
                 }
 
@@ -117,7 +120,8 @@ namespace IXVEVO.SUDFClient.Task
                         }
 
                         WebDownloader tmpDownloader = new WebDownloader(resourcesFileURL, localFilePath, 10u, 600u);
-                        _currentDownloaderCache.Add(tmpDownloader);
+                        lock (_objLock)
+                            _currentDownloaderCache.Add(tmpDownloader);
                         Task task = Task.Factory.StartNew(delegate (object downloaderObj)
                         {
                             WebDownloader downloader = downloaderObj as WebDownloader;
@@ -229,6 +233,7 @@ namespace IXVEVO.SUDFClient.Task
                             if (isTimeout)
                             {
                                 tmpDownloader.CancelDownload();
+                                task.Wait(60000);
                                 tmpDownloader.Dispose();
                             }
                         }
@@ -250,7 +255,8 @@ namespace IXVEVO.SUDFClient.Task
                             });
                         }
 
-                        _currentDownloaderCache.Remove(tmpDownloader);
+                        lock (_objLock)
+                            _currentDownloaderCache.Remove(tmpDownloader);
                         if (isCommonFailed)
                         {
                             break;

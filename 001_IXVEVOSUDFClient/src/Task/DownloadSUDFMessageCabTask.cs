@@ -73,10 +73,13 @@ namespace IXVEVO.SUDFClient.Task
                 // Cancel all download tasks.
                 if (this._currentDownloaderCache != null)
                 {
-                    foreach (var downloader in this._currentDownloaderCache)
+                    lock (_objLock)
                     {
-                        downloader.CancelDownload();
-                        downloader.Dispose();
+                        foreach (var downloader in this._currentDownloaderCache)
+                        {
+                            downloader.CancelDownload();
+                            downloader.Dispose();
+                        }
                     }
                 }
 
@@ -157,7 +160,8 @@ namespace IXVEVO.SUDFClient.Task
                         }
 
                         WebDownloader downloader = new WebDownloader(messageFileURL, localFilePath, 10, 600);
-                        this._currentDownloaderCache.Add(downloader);
+                        lock (_objLock)
+                            this._currentDownloaderCache.Add(downloader);
 
                         System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Factory.StartNew(
                             downloaderObj =>
@@ -232,8 +236,13 @@ namespace IXVEVO.SUDFClient.Task
 
                         try
                         {
-                            //// By default, wait for one minute.
+                            //// By default, wait for one minute, then stop the download and wait for its task to end.
                             bool isCompleted = task.Wait(60000);
+                            if (!isCompleted)
+                            {
+                                downloader.CancelDownload();
+                                isCompleted = task.Wait(60000);
+                            }
 
                             if (DebugLog.IsDebug)
                             {
@@ -266,7 +275,8 @@ namespace IXVEVO.SUDFClient.Task
                                 });
                         }
 
-                        this._currentDownloaderCache.Remove(downloader);
+                        lock (_objLock)
+                            this._currentDownloaderCache.Remove(downloader);
 
                         this.ReportProgressChanged("Download message cab " + downloadItem.Title, downloadedCount * 100 / totalCount);
                         downloadedCount++;
@@ -322,7 +332,7 @@ namespace IXVEVO.SUDFClient.Task
 
             if (!this._isCancelled)
             {
-                ScanCompletedEventArgs args = new ScanCompletedEventArgs(null, this._isCancelled, null);
+                ScanCompletedEventArgs args = new ScanCompletedEventArgs(runException, this._isCancelled, null);
                 this.RunCompleted?.Invoke(this, args);
             }
         }

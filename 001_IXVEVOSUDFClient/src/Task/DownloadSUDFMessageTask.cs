@@ -156,6 +156,16 @@ namespace IXVEVO.SUDFClient.Task
 
                         // message/service error.
                         Session.Instance.Error.Add(string.Format("M_16:{0}", error));
+                        runException = new Exception("The web service returns error: " + error);
+                    }
+                    else if (sudfDownloadResult == null)
+                    {
+                        if (DebugLog.IsDebug)
+                        {
+                            DebugLog.LogDebugMessage("[Exception]The web service returns an invalid response.", DebugLog.IndentType.None);
+                        }
+
+                        runException = new Exception("The web service returns an invalid response.");
                     }
                     else
                     {

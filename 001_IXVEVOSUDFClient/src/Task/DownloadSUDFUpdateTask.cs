@@ -108,6 +108,13 @@ namespace IXVEVO.SUDFClient.Task
                                 LogDebugMessage($"[Exception]" + fault.ToString(), IndentType.None);
                         }
                         Session.Instance.Error.Add($"U_7:{errorMsg}");
+                        error = new Exception($"The web service returns error: {errorMsg}");
+                    }
+                    else if (resp == null)
+                    {
+                        if (IsDebug)
+                            LogDebugMessage($"[Exception]The web service returns an invalid response.", IndentType.None);
+                        error = new Exception("The web service returns an invalid response.");
                     }
                     else
                     {
