@@ -9,7 +9,7 @@ using Xunit;
 namespace IXVEVO.SUDFClient.Tests
 {
     /// <summary>
-    /// The scan report (J7) through the HPSFReport stand-in, and the signature check (J10) through the
+    /// The scan report through the HPSFReport stand-in, and the signature check through the
     /// wintrust stand-in. The build puts both beside the tests, with the CA file the stand-in trusts
     /// and a certificate of another organisation signed by the same CA.
     /// </summary>
