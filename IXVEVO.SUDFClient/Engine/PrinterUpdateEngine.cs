@@ -26,7 +26,7 @@ namespace IXVEVO.SUDFClient.Engine
         private DateTime _startTime;
         // Store scan parameters
         private IParams _params;
-        private readonly string[] _SamSungProductLines = new string[]{
+        private readonly string[] _samsungProductLines = new string[]{
             "E0",
             "E4",
             "E5",
@@ -80,8 +80,8 @@ namespace IXVEVO.SUDFClient.Engine
         private void _task_RunProgressChanged(object sender,
                                               ScanProgressChangedEventArgs e)
         {
-            int pos = (int)(_pos + e.ProgressPercentage * _weight);
-            ReportProgressChanged(e.ScanEventDetails, pos, e.UserState);
+            int percentage = (int)(_pos + e.ProgressPercentage * _weight);
+            ReportProgressChanged(e.ScanEventDetails, percentage, e.UserState);
         }
 
         /// <summary>
@@ -155,33 +155,33 @@ namespace IXVEVO.SUDFClient.Engine
             _startTime = DateTime.Now;
 
             //perform the job to check SUDF updates.
-            ReportProgressChanged("[1] - [Active Check launch]", 0, null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_ONE, 0, null);
             _pos = 5;
             _weight = 0.10;
 
-            ReportProgressChanged("[2] - [Check for updates]", 10, true);
-            PrinterParams tmpParams = sudfParams as PrinterParams;
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_TWO, 10, true);
+            PrinterParams printerParams = sudfParams as PrinterParams;
 
-            bool IsSamsung = false;
-            if (0 == string.Compare(tmpParams.ProductFeature, "samsung", true))
+            bool isSamsung = false;
+            if (0 == string.Compare(printerParams.ProductFeature, "samsung", true))
             {
-                IsSamsung = true;
+                isSamsung = true;
             }
 
             //Samsung printers are not scanned for updates.
-            if (!string.IsNullOrEmpty(tmpParams.ProductLine))
+            if (!string.IsNullOrEmpty(printerParams.ProductLine))
             {
-            foreach (string productLine in _SamSungProductLines)
+            foreach (string productLine in _samsungProductLines)
             {
-                    if (0 == string.Compare(tmpParams.ProductLine, productLine, true))
+                    if (0 == string.Compare(printerParams.ProductLine, productLine, true))
                 {
-                    IsSamsung = true;
+                    isSamsung = true;
                     break;
                 }
             }
             }
 
-            if (!IsSamsung)
+            if (!isSamsung)
             {
                 _downloadUpdateTask.Run(sudfParams);
             }
@@ -204,8 +204,8 @@ namespace IXVEVO.SUDFClient.Engine
             _downloadError = e.Error;
             if (!_isCancelled)
             {
-                ReportProgressChanged("[3] - [Collecting standard inventory]", 15, _downloadError == null);
-                ReportProgressChanged("[4] - [Detecting SysID objects]", 15, true);
+                ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_THREE, 15, _downloadError == null);
+                ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FOUR, 15, true);
                 _detectUpdateTask.Run(_params);
             }
             else
@@ -236,7 +236,7 @@ namespace IXVEVO.SUDFClient.Engine
                 message += "Detection tasks failed.";
                 error = new Exception(message, e.Error);
             }
-            ReportProgressChanged("[5] - [End of the process]", 100, e.Error == null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FIVE, 100, e.Error == null);
 
             List<IScanResult> resultList = e.UserState as List<IScanResult>;
             FireCompletedEvent(error, resultList);

@@ -126,10 +126,10 @@ namespace IXVEVO.SUDFClient.Engine
             }
 
             //perform the job to check SUDF updates.
-            ReportProgressChanged("[1] - [Active Check launch]", 0, null);
-            ReportProgressChanged("[2] - [Check for updates]", 0, true);
-            ReportProgressChanged("[3] - [Collecting standard inventory]", 0, true);
-            ReportProgressChanged("[4] - [Detecting SysID objects]", 0, true);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_ONE, 0, null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_TWO, 0, true);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_THREE, 0, true);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FOUR, 0, true);
             _detectUpdateTask.Run(sudfParams);
         }
 
@@ -151,7 +151,7 @@ namespace IXVEVO.SUDFClient.Engine
             {
                 DebugLog.LogDebugMessage("--------------------Scan for updates Finished--------------------", DebugLog.IndentType.None);
             }
-            ReportProgressChanged("[5] - [End of the process]", 100, error == null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FIVE, 100, error == null);
 
             // Only shows 'Available' results
             List<IScanResult> results = e.UserState as List<IScanResult>;

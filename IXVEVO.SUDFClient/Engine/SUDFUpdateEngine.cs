@@ -63,8 +63,8 @@ namespace IXVEVO.SUDFClient.Engine
         private void _task_RunProgressChanged(object sender,
                                               ScanProgressChangedEventArgs e)
         {
-            int pos = (int)(_pos + e.ProgressPercentage * _weight);
-            ReportProgressChanged(e.ScanEventDetails, pos, e.UserState);
+            int percentage = (int)(_pos + e.ProgressPercentage * _weight);
+            ReportProgressChanged(e.ScanEventDetails, percentage, e.UserState);
         }
 
         /// <summary>
@@ -137,10 +137,10 @@ namespace IXVEVO.SUDFClient.Engine
             _startTime = DateTime.Now;
 
             //perform the job to check SUDF updates.
-            ReportProgressChanged("[1] - [Active Check launch]", 0, null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_ONE, 0, null);
             _pos = 5;
             _weight = 0.10;
-            ReportProgressChanged("[2] - [Check for updates]", 10, true);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_TWO, 10, true);
 
             _downloadUpdateTask.Run(sudfParams);
         }
@@ -158,11 +158,11 @@ namespace IXVEVO.SUDFClient.Engine
             _downloadError = e.Error;
             if (!_isCancelled)
             {
-                ReportProgressChanged("[3] - [Collecting standard inventory]", 15, _downloadError == null);
-                ReportProgressChanged("[4] - [Detecting SysID objects]", 15, true);
-                CustomScanParams customParmas = new CustomScanParams();
-                customParmas.SysId = SharedCommon.SysId;
-                _detectUpdateTask.Run(customParmas);
+                ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_THREE, 15, _downloadError == null);
+                ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FOUR, 15, true);
+                CustomScanParams customParams = new CustomScanParams();
+                customParams.SysId = SharedCommon.SysId;
+                _detectUpdateTask.Run(customParams);
             }
             else
             {
@@ -192,7 +192,7 @@ namespace IXVEVO.SUDFClient.Engine
                 message += "Detection tasks failed.";
                 error = new Exception(message, e.Error);
             }
-            ReportProgressChanged("[5] - [End of the process]", 100, e.Error == null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FIVE, 100, e.Error == null);
 
             var resultList = e.UserState as List<IScanResult>;
             FireCompletedEvent(error, resultList);

@@ -96,10 +96,10 @@ namespace IXVEVO.SUDFClient.Engine
         private void Worker_DoWork(object sender,
                                    DoWorkEventArgs e)
         {
-            IParams sudfparams = e.Argument as IParams;
+            IParams sudfParams = e.Argument as IParams;
             try
             {
-                Scan(sudfparams);
+                Scan(sudfParams);
             }
             catch (Exception ex)
             {
@@ -124,10 +124,10 @@ namespace IXVEVO.SUDFClient.Engine
             }
 
             // Perform the job to check SUDF updates.
-            ReportProgressChanged("[1] - [Active Check launch]", 0, null);
-            ReportProgressChanged("[2] - [Check for updates]", 0, true);
-            ReportProgressChanged("[3] - [Collecting standard inventory]", 0, true);
-            ReportProgressChanged("[4] - [Detecting SysID objects]", 0, true);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_ONE, 0, null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_TWO, 0, true);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_THREE, 0, true);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FOUR, 0, true);
             _detectUpdateTask.Run(sudfParams);
         }
 
@@ -148,7 +148,7 @@ namespace IXVEVO.SUDFClient.Engine
             {
                 DebugLog.LogDebugMessage("--------------------Scan for updates Finished--------------------", DebugLog.IndentType.None);
             }
-            ReportProgressChanged("[5] - [End of the process]", 100, error == null);
+            ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FIVE, 100, error == null);
             Session.Instance.ScanTime = ((int)(DateTime.Now - _startTime).TotalSeconds).ToString();
             ScanCompletedEventArgs args = new ScanCompletedEventArgs(error, _isCancelled, e.UserState);
             ScanCompleted?.Invoke(null, args);
