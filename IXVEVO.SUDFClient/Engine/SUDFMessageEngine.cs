@@ -32,18 +32,18 @@ namespace IXVEVO.SUDFClient.Engine
 
     public SUDFMessageEngine()
     {
-      this._downloadMessageTask = (ITask) new DownloadSUDFMessageTask();
-      this._detectMessageTask = (ITask) new DetectSUDFMessageTask();
-      this._downloadResourcesTask = (ITask) new DownloadResourcesTask();
-      this._downloadMessageCabTask = (ITask) new DownloadSUDFMessageCabTask();
-      this._downloadMessageTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(this._downloadMessageTask_RunCompleted);
-      this._detectMessageTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(this._detectMessageTask_RunCompleted);
-      this._downloadResourcesTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(this._downloadResourcesTask_RunCompleted);
-      this._downloadMessageCabTask.RunCompleted += new EventHandler<ScanCompletedEventArgs>(this._downloadMessageCabTask_RunCompleted);
-      this._downloadMessageTask.RunProgressChanged += new EventHandler<ScanProgressChangedEventArgs>(this._task_RunProgressChanged);
-      this._downloadResourcesTask.RunProgressChanged += new EventHandler<ScanProgressChangedEventArgs>(this._task_RunProgressChanged);
-      this._detectMessageTask.RunProgressChanged += new EventHandler<ScanProgressChangedEventArgs>(this._task_RunProgressChanged);
-      this._downloadMessageCabTask.RunProgressChanged += new EventHandler<ScanProgressChangedEventArgs>(this._task_RunProgressChanged);
+      this._downloadMessageTask = new DownloadSUDFMessageTask();
+      this._detectMessageTask = new DetectSUDFMessageTask();
+      this._downloadResourcesTask = new DownloadResourcesTask();
+      this._downloadMessageCabTask = new DownloadSUDFMessageCabTask();
+      this._downloadMessageTask.RunCompleted += this._downloadMessageTask_RunCompleted;
+      this._detectMessageTask.RunCompleted += this._detectMessageTask_RunCompleted;
+      this._downloadResourcesTask.RunCompleted += this._downloadResourcesTask_RunCompleted;
+      this._downloadMessageCabTask.RunCompleted += this._downloadMessageCabTask_RunCompleted;
+      this._downloadMessageTask.RunProgressChanged += this._task_RunProgressChanged;
+      this._downloadResourcesTask.RunProgressChanged += this._task_RunProgressChanged;
+      this._detectMessageTask.RunProgressChanged += this._task_RunProgressChanged;
+      this._downloadMessageCabTask.RunProgressChanged += this._task_RunProgressChanged;
     }
 
     public void Cancel()
@@ -66,7 +66,7 @@ namespace IXVEVO.SUDFClient.Engine
     {
       WebUtil.ClearWebProxy();
       BackgroundWorker backgroundWorker = new BackgroundWorker();
-      backgroundWorker.DoWork += new DoWorkEventHandler(this.Worker_DoWork);
+      backgroundWorker.DoWork += this.Worker_DoWork;
       backgroundWorker.RunWorkerAsync(sudfParams);
     }
 
@@ -78,7 +78,7 @@ namespace IXVEVO.SUDFClient.Engine
       }
       catch (Exception ex)
       {
-        this.FireCompletedEvent(ex, (object) null);
+        this.FireCompletedEvent(ex, null);
       }
     }
 
@@ -89,16 +89,16 @@ namespace IXVEVO.SUDFClient.Engine
       if (DebugLog.IsDebug)
         DebugLog.LogDebugMessage("--------------------Scan for message is starting--------------------", DebugLog.IndentType.None);
       this._startTime = DateTime.Now;
-      this.ReportProgressChanged("[1] - [Active Check launch]", 0, (object) null);
+      this.ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_ONE, 0, null);
       this._pos = 5;
       this._weight = 0.05;
-      this.ReportProgressChanged("[2] - [Check for updates]", 5, (object) true);
+      this.ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_TWO, 5, true);
       this._downloadMessageTask.Run(sudfParams);
     }
 
     private void _task_RunProgressChanged(object sender, ScanProgressChangedEventArgs e)
     {
-      int percentage = (int) ((double) this._pos + (double) e.ProgressPercentage * this._weight);
+      int percentage = (int) (this._pos + e.ProgressPercentage * this._weight);
       this.ReportProgressChanged(e.ScanEventDetails, percentage, e.UserState);
     }
 
@@ -110,7 +110,7 @@ namespace IXVEVO.SUDFClient.Engine
         this._pos = 10;
         this._weight = 0.3;
         CustomScanParams parameter = new CustomScanParams();
-        this._downloadResourcesTask.Run((IParams) parameter);
+        this._downloadResourcesTask.Run(parameter);
       }
       else
         this.FireCompletedEvent(this._downloadError, e.UserState);
@@ -121,11 +121,11 @@ namespace IXVEVO.SUDFClient.Engine
       this._downloadResourceError = e.Error;
       if (!e.Cancelled && !e.StopRunning)
       {
-        this.ReportProgressChanged("[3] - [Collecting standard inventory]", 40, (object) (bool) (this._downloadError == null && this._downloadResourceError == null));
+        this.ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_THREE, 40, this._downloadError == null && this._downloadResourceError == null);
         this._pos = 40;
         this._weight = 0.4;
         CustomScanParams parameter = new CustomScanParams();
-        this._detectMessageTask.Run((IParams) parameter);
+        this._detectMessageTask.Run(parameter);
       }
       else
         this.FireCompletedEvent(this._downloadResourceError, e.UserState);
@@ -139,17 +139,17 @@ namespace IXVEVO.SUDFClient.Engine
         this._pos = 80;
         this._weight = 0.2;
         DownloadMessageCabParams parameter = new DownloadMessageCabParams();
-        List<string> stringList = new List<string>();
+        List<string> guidList = new List<string>();
         if (e.UserState is List<IScanResult> userState)
         {
           this._result = userState;
           foreach (IScanResult scanResult in userState)
           {
             if (scanResult is SUDFMessageResult)
-              stringList.Add(scanResult.GUID);
+              guidList.Add(scanResult.GUID);
           }
         }
-        parameter.GUIDList = stringList;
+        parameter.GUIDList = guidList;
         this._downloadMessageCabTask.Run((IParams) parameter);
       }
       else
@@ -158,7 +158,7 @@ namespace IXVEVO.SUDFClient.Engine
 
     private void _downloadMessageCabTask_RunCompleted(object sender, ScanCompletedEventArgs e)
     {
-      Exception finalError = (Exception) null;
+      Exception finalError = null;
       string message = string.Empty;
 
       if (this._downloadError != null)
@@ -185,10 +185,10 @@ namespace IXVEVO.SUDFClient.Engine
         finalError = new Exception(message, e.Error);
       }
 
-      this.ReportProgressChanged("[4] - [Detecting SysID objects]", 100, (object)(finalError == null));
+      this.ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FOUR, 100, finalError == null);
       Thread.Sleep(1000);
-      this.ReportProgressChanged("[5] - [End of the process]", 100, (object) true);
-      this.FireCompletedEvent(finalError, (object) this._result);
+      this.ReportProgressChanged(LocalConstants.HPSA_SCRIPT_PHASE_FIVE, 100, true);
+      this.FireCompletedEvent(finalError, this._result);
     }
 
     private void FireCompletedEvent(Exception finalError, object data)
@@ -200,7 +200,7 @@ namespace IXVEVO.SUDFClient.Engine
       ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(finalError, this._isCancelled, data);
       if (this.ScanCompleted == null)
         return;
-      this.ScanCompleted((object) null, completedEventArgs);
+      this.ScanCompleted(null, completedEventArgs);
     }
 
     private void ReportProgressChanged(string details, int percentage, object lastStepStatus)
@@ -211,7 +211,7 @@ namespace IXVEVO.SUDFClient.Engine
       ScanProgressChangedEventArgs e = new ScanProgressChangedEventArgs(details, percentage, lastStepStatus);
       if (this.ScanProgressChanged == null)
         return;
-      this.ScanProgressChanged((object) null, e);
+      this.ScanProgressChanged(null, e);
     }
   }
 }
