@@ -65,7 +65,7 @@ namespace InstallerHelper
             const int UNSUPPORTED = 0;
             const int SUPPORTED = 1;
 
-            int notSupported = UNSUPPORTED;
+            int supportState = UNSUPPORTED;
             try
             {
                 P21State p21State;
@@ -74,9 +74,9 @@ namespace InstallerHelper
                     // A ProvisionState of UInt16.MaxValue is treated as unsupported; any other
                     // value means supported.
                     if ((int)p21State.ProvisionState == UInt16.MaxValue)
-                        notSupported = UNSUPPORTED;
+                        supportState = UNSUPPORTED;
                     else
-                        notSupported = SUPPORTED;
+                        supportState = SUPPORTED;
                         
                 }
 
@@ -86,7 +86,7 @@ namespace InstallerHelper
  
             }
 
-            return notSupported;
+            return supportState;
         }
     }
 }

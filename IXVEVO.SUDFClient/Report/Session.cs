@@ -141,10 +141,9 @@ namespace IXVEVO.SUDFClient.Report
                     postArgs.Append("&ScanTime=" + (ScanTime == "0" ? "1" : ScanTime));
                     postArgs.Append("&useCase=HPXR");
                     string errors = string.Empty;
-                    var list = Error.Distinct();
-                    foreach (var str in list)
+                    foreach (var error in Error.Distinct())
                     {
-                        errors += str + ",";
+                        errors += error + ",";
                     }
                     if (errors.Length > 0)
                     {
@@ -162,7 +161,7 @@ namespace IXVEVO.SUDFClient.Report
 
                     try
                     {
-                        Task p = Task.Run(() =>
+                        Task reportTask = Task.Run(() =>
                         {
                             var hpsfReportPath = Path.Combine(Directory.GetParent(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)).FullName, "HPSFReport.exe");
                             if (DebugLog.IsDebug)
@@ -187,7 +186,7 @@ namespace IXVEVO.SUDFClient.Report
                         });
                         try
                         {
-                            p.Wait(12000);
+                            reportTask.Wait(12000);
                         }
                         catch (AggregateException ae)
                         {

@@ -45,19 +45,19 @@ namespace IXVEVO.SUDFClient.ScanParams
             List<string> scanInput = SetInput();
 
             //2.Init necessary variables
-            string OSProfix = string.Empty;
-            string OSArchitecture = string.Empty;
-            string OSType = string.Empty;
-            string OSVersion = string.Empty;
-            OSArchitecture = GetLocalArchitecture();
-            OSVersion = GetLocalReleaseID();
+            string osPrefix = string.Empty;
+            string osArchitecture = string.Empty;
+            string osType = string.Empty;
+            string osVersion = string.Empty;
+            osArchitecture = GetLocalArchitecture();
+            osVersion = GetLocalReleaseID();
 
             //3.Set OSProfix 
-            foreach (var profix in osParams.OSProfixs)
+            foreach (var prefix in osParams.OSProfixs)
             {
-                if (scanInput.Find(o => o.Equals(profix.Value, StringComparison.InvariantCultureIgnoreCase)) != null)
+                if (scanInput.Find(o => o.Equals(prefix.Value, StringComparison.InvariantCultureIgnoreCase)) != null)
                 {
-                    OSProfix = profix.Name;
+                    osPrefix = prefix.Name;
                     break;
                 }
             }
@@ -69,41 +69,41 @@ namespace IXVEVO.SUDFClient.ScanParams
                 foreach (string input in scanInput)
                 {
                     int wordCount = GetTheSameWordCount(input, productName.Value);
-                    if (wordCount > 0 && string.IsNullOrEmpty(OSType))
+                    if (wordCount > 0 && string.IsNullOrEmpty(osType))
                     {
-                        OSType = productName.Name;
+                        osType = productName.Name;
                     }
                     if (wordCount > maxWordCount)
                     {
-                        OSType = productName.Name;
+                        osType = productName.Name;
                         maxWordCount = wordCount;
                     }
                 }
             }
 
             //5.Search OSRule by OSProfix
-            var osRules = osParams.OSRules.FindAll(o => o.Name.Equals(OSProfix, StringComparison.InvariantCultureIgnoreCase));
+            var osRules = osParams.OSRules.FindAll(o => o.Name.Equals(osPrefix, StringComparison.InvariantCultureIgnoreCase));
             if (osRules != null && osRules.Count > 0)
             {
                 foreach (var rule in osRules)
                 {
-                    string temp = string.Empty;
+                    string osParam = string.Empty;
                     foreach (string map in rule.Mapping)
                     {
                         string key = string.Empty;
                         switch (map)
                         {
                             case "OSProfix":
-                                key = OSProfix;
+                                key = osPrefix;
                                 break;
                             case "OSType":
-                                key = OSType;
+                                key = osType;
                                 break;
                             case "OSArchitecture":
-                                key = OSArchitecture;
+                                key = osArchitecture;
                                 break;
                             case "OSVersion":
-                                key = OSVersion;
+                                key = osVersion;
                                 break;
                             default:
                                 key = map;
@@ -111,17 +111,17 @@ namespace IXVEVO.SUDFClient.ScanParams
                         }
                         if (string.IsNullOrEmpty(key))
                         {
-                            temp = string.Empty;
+                            osParam = string.Empty;
                             break;
                         }
                         else
                         {
-                            temp += key;
+                            osParam += key;
                         }
                     }
-                    if (!string.IsNullOrEmpty(temp))
+                    if (!string.IsNullOrEmpty(osParam))
                     {
-                        result.Add(temp);
+                        result.Add(osParam);
                     }
                 }
             }
