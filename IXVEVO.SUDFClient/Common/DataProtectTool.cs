@@ -49,11 +49,10 @@ namespace IXVEVO.SUDFClient.Common
                     {
                         stream = new FileStream(filePath, FileMode.Open);
                         int len = (int)stream.Length;
-                        byte[] mybuffer = new byte[len];
-                        mybuffer = DecryptDataFromStream(GetRandomEntropy(), DataProtectionScope.LocalMachine,
+                        byte[] decryptedData = DecryptDataFromStream(GetRandomEntropy(), DataProtectionScope.LocalMachine,
                             stream, len);
 
-                        return System.Text.Encoding.Unicode.GetString(mybuffer).Trim();
+                        return System.Text.Encoding.Unicode.GetString(decryptedData).Trim();
                     }
                     catch (Exception ex)
                     {

@@ -103,7 +103,7 @@ namespace IXVEVO.SUDFClient.Common
             }
         }
 
-        internal static bool MoveFile(String sourcePath, String desFile)
+        internal static bool MoveFile(String sourcePath, String destFile)
         {
             if (!File.Exists(sourcePath))
             {
@@ -112,7 +112,7 @@ namespace IXVEVO.SUDFClient.Common
             //copy to dest
             try
             {
-                File.Copy(sourcePath, desFile, true);                
+                File.Copy(sourcePath, destFile, true);                
             }
             catch (Exception exp)
             {
@@ -146,12 +146,12 @@ namespace IXVEVO.SUDFClient.Common
             }
             foreach (DirectoryInfo subFolderInfo in folderInfo.GetDirectories())
             {
-                String strFolder = Path.Combine(dest, subFolderInfo.Name);
-                if (!Directory.Exists(strFolder))
+                String destSubFolder = Path.Combine(dest, subFolderInfo.Name);
+                if (!Directory.Exists(destSubFolder))
                 {
-                    Directory.CreateDirectory(strFolder);
+                    Directory.CreateDirectory(destSubFolder);
                 }
-                allVerified = VerifyFiles(subFolderInfo.FullName, strFolder) && allVerified;
+                allVerified = VerifyFiles(subFolderInfo.FullName, destSubFolder) && allVerified;
             }
             return allVerified;
         }        

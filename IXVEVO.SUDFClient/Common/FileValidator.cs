@@ -21,8 +21,8 @@ namespace IXVEVO.SUDFClient.Common
             }
             //file must be below one of the allowed folders
             String[] allowDriveFolders = new String[] {
-                   Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IXVEVO\\HPX Support"),
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "IXVEVO\\HPX Support"),
+                   Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), LocalConstants.PATH_NAME),
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), LocalConstants.PATH_NAME),
                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsApps\\AD2F1837.myHP")
             };
             foreach (String allowFolder in allowDriveFolders)
