@@ -31,13 +31,13 @@ public class ScanManager
 	{
 		Cancel();
 		SharedCommon.ScanType = ScanTypeEnum.Update;
-		SUDFParams sUDFParams = sudfParams as SUDFParams;
-		if (sUDFParams != null)
+		SUDFParams updateParams = sudfParams as SUDFParams;
+		if (updateParams != null)
 		{
-			SharedCommon.Client = sUDFParams.Client;
-			SetMode(sUDFParams.Auto);
+			SharedCommon.Client = updateParams.Client;
+			SetMode(updateParams.Auto);
 		}
-		SetSessionInfo(sUDFParams);
+		SetSessionInfo(updateParams);
 		_engine = new SUDFUpdateEngine();
 		_engine.ScanCompleted += Engine_ScanCompleted;
 		_engine.ScanProgressChanged += _engine_ScanProgressChanged;
@@ -128,8 +128,7 @@ public class ScanManager
 	private void SetSessionInfo(SUDFParams p)
 	{
 		Session.Instance.Init();
-		string sessionID = p.SessionID;
-		Session.Instance.SessionID = sessionID;
+		Session.Instance.SessionID = p.SessionID;
 		Session.Instance.Mode = "1";
 		if (!string.IsNullOrEmpty(p.Auto))
 		{
@@ -162,15 +161,15 @@ public class ScanManager
 	{
 		if (e.ScanEventDetails.Contains("["))
 		{
-			string text = e.ScanEventDetails;
+			string details = e.ScanEventDetails;
 			if (e.UserState != null)
 			{
 				bool scanResult = (bool)e.UserState;
-				if (text.Contains("[1]"))
+				if (details.Contains("[1]"))
 				{
 					SharedCommon.SetActiveCheckProgress("5");
 				}
-				else if (text.Contains("[2]"))
+				else if (details.Contains("[2]"))
 				{
 					if (DebugLog.IsDebug)
 					{
@@ -179,7 +178,7 @@ public class ScanManager
 					SharedCommon.SetProgressResult(scanResult, 1);
 					SharedCommon.SetActiveCheckProgress("10");
 				}
-				else if (text.Contains("[3]"))
+				else if (details.Contains("[3]"))
 				{
 					if (DebugLog.IsDebug)
 					{
@@ -188,7 +187,7 @@ public class ScanManager
 					SharedCommon.SetProgressResult(scanResult, 2);
 					SharedCommon.SetActiveCheckProgress("15");
 				}
-				else if (text.Contains("[4]"))
+				else if (details.Contains("[4]"))
 				{
 					if (DebugLog.IsDebug)
 					{
@@ -197,7 +196,7 @@ public class ScanManager
 					SharedCommon.SetProgressResult(scanResult, 3);
 					SharedCommon.SetActiveCheckProgress("20");
 				}
-				else if (text.Contains("[5]"))
+				else if (details.Contains("[5]"))
 				{
 					if (DebugLog.IsDebug)
 					{
@@ -208,7 +207,7 @@ public class ScanManager
 				}
 				if (DebugLog.IsDebug)
 				{
-					DebugLog.LogDebugMessage("[Info]ScanProgressChanged Running step: " + text, DebugLog.IndentType.None);
+					DebugLog.LogDebugMessage("[Info]ScanProgressChanged Running step: " + details, DebugLog.IndentType.None);
 				}
 			}
 			this.ScanProgressChanged?.Invoke(this, e);

@@ -43,25 +43,25 @@ namespace IXVEVO.SUDFClient.Task
             Exception error = null;
             CustomScanParams param = scanParams as CustomScanParams;
             List<IScanResult> scanResult = new List<IScanResult>();
-            ReportProgressChanged("Start detect SUDF updates.", 0);
+            ReportProgressChanged(LocalConstants.START_DETECT_SUDF_UPDATES, 0);
             try
             {
                 if (param != null)
                 {
                     FileLoadResult metaLoadResult = FileLoadResult.Successful;
-                    GetUpdatesBySysIdResponse updatesResponse = FileHelper.LoadJsonFile<GetUpdatesBySysIdResponse>(Path.Combine(SharedCommon.ProgramFilesDeviceDirectory, "UpdatesMeta.json"), ref metaLoadResult);
+                    GetUpdatesBySysIdResponse updatesResponse = FileHelper.LoadJsonFile<GetUpdatesBySysIdResponse>(Path.Combine(SharedCommon.ProgramFilesDeviceDirectory, LocalConstants.SUDF_UPDATE_FILE_NAME), ref metaLoadResult);
                     if (metaLoadResult == FileLoadResult.NotExist)
                     {
-                        Session.Instance.Error.Add("U_4");
+                        Session.Instance.Error.Add(LocalConstants.ERROR_CODE_NO_UPDATE_META);
                     }
                     if (metaLoadResult == FileLoadResult.LoadFailed)
                     {
-                        Session.Instance.Error.Add("U_5");
+                        Session.Instance.Error.Add(LocalConstants.ERROR_CODE_LOAD_UPDATE_META);
                     }
                     if (updatesResponse != null)
                     {
                         List<SUDFUpdate> updateLibrary = updatesResponse.Updates;
-                        List<SUDFUpdate> results = new List<SUDFUpdate>();
+                        List<SUDFUpdate> results;
                         SharedCommon.SysId = param.SysId;
 
                         if (param.GUIDList == null)
@@ -109,7 +109,7 @@ namespace IXVEVO.SUDFClient.Task
             if (IsDebug)
                 LogDebugMessage($"[Update]Detect SUDF update task finished", IndentType.None);
             this._isRunning = false;
-            ReportProgressChanged("End detect SUDF updates.", 100);
+            ReportProgressChanged(LocalConstants.END_DETECT_SUDF_UPDATES, 100);
             var validSUDF = scanResult.FindAll(o => ((SUDFUpdateResult)o).Status == 0) ?? new List<IScanResult>();
             Session.Instance.UpdCount = validSUDF.Count.ToString();
 

@@ -34,7 +34,7 @@ internal class DownloadPrinterUpdateTask : ITask
 		}
 	}
 
-	public void Run(IParams sudfParams)
+	public void Run(IParams scanParams)
 	{
 		if (DebugLog.IsDebug)
 		{
@@ -42,9 +42,9 @@ internal class DownloadPrinterUpdateTask : ITask
 		}
 		_isRunning = true;
 		Exception exception = null;
-		PrinterParams printerParams = sudfParams as PrinterParams;
+		PrinterParams printerParams = scanParams as PrinterParams;
 		string response = string.Empty;
-		ReportProgressChanged("Start download SUDF update files.", 0);
+		ReportProgressChanged(LocalConstants.START_DOWNLOAD_SUDF_UPDATE_FILES, 0);
 		try
 		{
 			if (printerParams != null)
@@ -65,14 +65,14 @@ internal class DownloadPrinterUpdateTask : ITask
 				int time = 0;
 				string result = string.Empty;
 				response = WebUtil.CallWebAPI(getPrinterUpdatesParams, "GetPrinterUpdates", key, ref time, ref result);
-				foreach (string errorList in WebUtil.ErrorList)
+				foreach (string webError in WebUtil.ErrorList)
 				{
-					Session.Instance.Error.Add("U_8:" + errorList);
+					Session.Instance.Error.Add("U_8:" + webError);
 				}
 				Session.Instance.UpdTime = time.ToString();
 				Session.Instance.UpdRes = result;
 				GetPrinterUpdatesResponse getPrinterUpdatesResponse = SerializeUtil.Deserialize<GetPrinterUpdatesResponse>(response);
-				ReportProgressChanged("Start Save SUDF files.", 50);
+				ReportProgressChanged(LocalConstants.START_SAVE_SUDF_FILES, 50);
 				if (string.IsNullOrEmpty(response))
 				{
 					if (DebugLog.IsDebug)
@@ -88,17 +88,17 @@ internal class DownloadPrinterUpdateTask : ITask
 					{
 						DebugLog.LogDebugMessage("[Exception]The web service returns error below:");
 					}
-					string text = string.Empty;
+					string errorMsg = string.Empty;
 					foreach (FaultResponse faultItem in getPrinterUpdatesResponse.FaultItemList)
 					{
-						text += $"{faultItem.ReturnCode}({faultItem.FieldName})";
+						errorMsg += $"{faultItem.ReturnCode}({faultItem.FieldName})";
 						if (DebugLog.IsDebug)
 						{
 							DebugLog.LogDebugMessage("[Exception]" + faultItem);
 						}
 					}
-					Session.Instance.Error.Add("U_7:" + text);
-					exception = new Exception("The web service returns error: " + text);
+					Session.Instance.Error.Add("U_7:" + errorMsg);
+					exception = new Exception("The web service returns error: " + errorMsg);
 				}
 				else if (getPrinterUpdatesResponse == null)
 				{
@@ -117,7 +117,7 @@ internal class DownloadPrinterUpdateTask : ITask
 					string fileName = getPrinterUpdatesParams.productNumber + "UpdatesMeta.json";
 					if (!_isCancelled && !FileHelper.SaveFile(response, SharedCommon.ProgramFilesDeviceDirectory, fileName))
 					{
-						Session.Instance.Error.Add("U_6");
+						Session.Instance.Error.Add(LocalConstants.ERROR_CODE_SAVE_UPDATE_META);
 					}
 				}
 			}
@@ -140,7 +140,7 @@ internal class DownloadPrinterUpdateTask : ITask
 			DebugLog.LogDebugMessage("[Info]Download printer update task finished.");
 		}
 		_isRunning = false;
-		ReportProgressChanged("End download SUDF update files.", 100);
+		ReportProgressChanged(LocalConstants.END_DOWNLOAD_SUDF_UPDATE_FILES, 100);
 		if (!_isCancelled)
 		{
 			ScanCompletedEventArgs e = new ScanCompletedEventArgs(exception, _isCancelled, response);

@@ -47,7 +47,7 @@ namespace IXVEVO.SUDFClient.Task
             Exception error = null;
             SUDFParams param = sudfParams as SUDFParams;
             string metaData = string.Empty;
-            ReportProgressChanged("Start download SUDF update files.", 0);
+            ReportProgressChanged(LocalConstants.START_DOWNLOAD_SUDF_UPDATE_FILES, 0);
             try
             {
                 if (param != null)
@@ -78,17 +78,17 @@ namespace IXVEVO.SUDFClient.Task
                     webServiceRequest.Auto = SharedCommon.ScanMode == ScanModeEnum.Manual ? "0" : "1";
 
                     string cacheKey = webServiceRequest.SysId + webServiceRequest.UseCase + webServiceRequest.OS + webServiceRequest.Auto + webServiceRequest.Country + webServiceRequest.Language;
-                    int wc = 0;
-                    string webresp = string.Empty;
-                    metaData = WebUtil.CallWebAPI(webServiceRequest, "GetUpdatesBySysId", cacheKey, ref wc, ref webresp);
+                    int timeCost = 0;
+                    string resultCode = string.Empty;
+                    metaData = WebUtil.CallWebAPI(webServiceRequest, "GetUpdatesBySysId", cacheKey, ref timeCost, ref resultCode);
     
                     foreach (var e in WebUtil.ErrorList)
                         Session.Instance.Error.Add($"U_8:{e}");
 
-                    Session.Instance.UpdTime = wc.ToString(); 
-                    Session.Instance.UpdRes = webresp;
+                    Session.Instance.UpdTime = timeCost.ToString(); 
+                    Session.Instance.UpdRes = resultCode;
                     GetUpdatesBySysIdResponse resp = SerializeUtil.Deserialize<GetUpdatesBySysIdResponse>(metaData);
-                    ReportProgressChanged("Start Save SUDF files.", 50);
+                    ReportProgressChanged(LocalConstants.START_SAVE_SUDF_FILES, 50);
                     if (string.IsNullOrEmpty(metaData))
                     {
                         if (IsDebug)
@@ -123,9 +123,9 @@ namespace IXVEVO.SUDFClient.Task
                             Session.Instance.UpdRec = resp.Updates.Count.ToString();
                         }
 
-                        if (!_isCancelled && !FileHelper.SaveFile(metaData, SharedCommon.ProgramFilesDeviceDirectory, "UpdatesMeta.json"))
+                        if (!_isCancelled && !FileHelper.SaveFile(metaData, SharedCommon.ProgramFilesDeviceDirectory, LocalConstants.SUDF_UPDATE_FILE_NAME))
                         {
-                            Session.Instance.Error.Add("U_6");
+                            Session.Instance.Error.Add(LocalConstants.ERROR_CODE_SAVE_UPDATE_META);
                         }
                     }
                 }
@@ -145,7 +145,7 @@ namespace IXVEVO.SUDFClient.Task
                 LogDebugMessage($"[Info]Download SUDF update task finished.", IndentType.None);
 
             this._isRunning = false;
-            ReportProgressChanged("End download SUDF update files.", 100);
+            ReportProgressChanged(LocalConstants.END_DOWNLOAD_SUDF_UPDATE_FILES, 100);
             if (!_isCancelled)
             {
                 ScanCompletedEventArgs scanCompletedEventArgs = new ScanCompletedEventArgs(error, _isCancelled, metaData);
