@@ -130,7 +130,7 @@ namespace IXVEVO.SUDFClient.Common
 
         internal string AesDecryptString(string encryptedString, string key, string IV)
         {
-            var decrypttedString = "";
+            var decryptedString = "";
             try
             {
                 var encryptedStringByte = Convert.FromBase64String(encryptedString);
@@ -138,16 +138,16 @@ namespace IXVEVO.SUDFClient.Common
                 var IVBytes = GetSHA256Hash(IV);
                 Array.Resize(ref IVBytes, 16);
 
-                using (var aesEncrypt = new AesManaged())
+                using (var aes = new AesManaged())
                 {
-                    var decrypt = aesEncrypt.CreateDecryptor(keybytes, IVBytes);
+                    var decrypt = aes.CreateDecryptor(keybytes, IVBytes);
                     using (var memory = new MemoryStream(encryptedStringByte))
                     {
                         using (var crypto = new CryptoStream(memory, decrypt, CryptoStreamMode.Read))
                         {
                             using (var reader = new StreamReader(crypto))
                             {
-                                decrypttedString = reader.ReadToEnd();
+                                decryptedString = reader.ReadToEnd();
                             }
                         }
                     }
@@ -158,7 +158,7 @@ namespace IXVEVO.SUDFClient.Common
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("Exception in AesDecryptString method:" + ex.Message, DebugLog.IndentType.None);
             }
-            return decrypttedString;
+            return decryptedString;
         }
 
         private byte[] GetSHA256Hash(string plainString)

@@ -10,7 +10,7 @@ namespace IXVEVO.SUDFClient.Common
         internal const string HP_COMPANY_NAME = "IXVEVO";
         internal const string FOLDER_NAME = "HPX Support";
         internal const string PATH_NAME = @"IXVEVO\HPX Support";
-        internal const string SERVER_Host = "https://sudf-api.example/v3";
+        internal const string SERVER_HOST = "https://sudf-api.example/v3";
         internal const string SUDF_UPDATE_FILE_NAME = @"UpdatesMeta.json";
         internal const string UPDATE_TYPE_DRIVER = "Driver";
         internal const string UPDATE_TYPE_BIOS = "Bios";
@@ -29,7 +29,7 @@ namespace IXVEVO.SUDFClient.Common
         //**Registry key path for test server**
         internal const string TEST_SERVER_REGISTRY_PATH = @"IXVEVO\DeviceUpdateTest";
         //Registry key path for model
-        internal const string System_REGISTRY_PATH = @"HARDWARE\DESCRIPTION\System";
+        internal const string SYSTEM_REGISTRY_PATH = @"HARDWARE\DESCRIPTION\System";
         internal const string BIOS_REGISTRY_PATH = @"HARDWARE\DESCRIPTION\System\BIOS";
         internal const string WINDOWS_OS_PRODUCT_NAME_PATH = @"Microsoft\Windows NT\CurrentVersion";
 
@@ -43,7 +43,7 @@ namespace IXVEVO.SUDFClient.Common
 
 
         internal const string ERROR_CODE_PNP = "U_1";
-        internal const string ERROR_CODE_REGESTRY = "U_2";
+        internal const string ERROR_CODE_REGISTRY = "U_2";
         internal const string ERROR_CODE_BIOS = "U_3";
         internal const string ERROR_CODE_NO_UPDATE_META = "U_4";
         internal const string ERROR_CODE_LOAD_UPDATE_META = "U_5";

@@ -48,7 +48,7 @@ namespace IXVEVO.SUDFClient.Common
 
         internal static string ServerHost
         {
-            get { return RegistryHelper.GetLMSoftwareKeyValue(LocalConstants.TEST_SERVER_REGISTRY_PATH, "ServerHost")?.ToString() ?? LocalConstants.SERVER_Host; }
+            get { return RegistryHelper.GetLMSoftwareKeyValue(LocalConstants.TEST_SERVER_REGISTRY_PATH, "ServerHost")?.ToString() ?? LocalConstants.SERVER_HOST; }
         }
 
         internal static string AnalysisAutoInstall

@@ -34,7 +34,7 @@ namespace IXVEVO.SUDFClient.ScanParams
 
     internal class OSParamsCreator
     {
-        internal List<string> Creat()
+        internal List<string> Create()
         {
             List<string> result = new List<string>();
 

@@ -58,7 +58,7 @@ internal class DownloadPrinterUpdateTask : ITask
 					PID = ((printerParams.PID != null) ? printerParams.PID : string.Empty),
 					ModelName = ((printerParams.FriendlyName != null) ? printerParams.FriendlyName : string.Empty),
 					OS = printerParams.OS,
-					OSCode = (string.IsNullOrEmpty(printerParams.OS) ? new OSParamsCreator().Creat().FirstOrDefault() : printerParams.OS),
+					OSCode = (string.IsNullOrEmpty(printerParams.OS) ? new OSParamsCreator().Create().FirstOrDefault() : printerParams.OS),
 					ignoreLocale = false
 				};
 				string key = getPrinterUpdatesParams.GetKey();

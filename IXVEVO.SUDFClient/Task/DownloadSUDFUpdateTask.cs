@@ -73,7 +73,7 @@ namespace IXVEVO.SUDFClient.Task
                         webServiceRequest.Language = param.Language.Trim();
                     }
                     webServiceRequest.OS = string.IsNullOrEmpty(param.OS)
-                                           ? new OSParamsCreator().Creat().FirstOrDefault()
+                                           ? new OSParamsCreator().Create().FirstOrDefault()
                                            : param.OS;
                     webServiceRequest.Auto = SharedCommon.ScanMode == ScanModeEnum.Manual ? "0" : "1";
 

@@ -53,7 +53,7 @@ namespace IXVEVO.SUDFClient.Tests
             Machine.Set(Machine.OS, "CurrentBuild", build);
             Machine.Set(Machine.OS, displayVersion == null ? "ReleaseId" : "DisplayVersion", displayVersion ?? releaseId);
 
-            Assert.Equal(expected, new OSParamsCreator().Creat()[0]);
+            Assert.Equal(expected, new OSParamsCreator().Create()[0]);
         }
 
         [Theory]
