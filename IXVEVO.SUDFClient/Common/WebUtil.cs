@@ -28,7 +28,7 @@ namespace IXVEVO.SUDFClient.Common
         private static string webHost = SharedCommon.ServerHost;
         private static string ContentLength;
         private static string ApiKeyRegName = "ApiKeySUDF";
-        private static string UserWebPorxy = null;
+        private static string UserWebProxy = null;
         static WebUtil()
         {
             // Clear the HTTP request cache.
@@ -85,11 +85,11 @@ namespace IXVEVO.SUDFClient.Common
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("[Exception]WebException in CallWebAPI of WebUtil: " + e.Message);
             }
-            catch (Exception we)
+            catch (Exception ex)
             {
-                ErrorList.Add(we.Message);
+                ErrorList.Add(ex.Message);
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("[Exception]Exception in CallWebAPI of WebUtil: " + we.Message);
+                    DebugLog.LogDebugMessage("[Exception]Exception in CallWebAPI of WebUtil: " + ex.Message);
             }
 
             return null;
@@ -97,45 +97,45 @@ namespace IXVEVO.SUDFClient.Common
 
         internal static string GetIEProxyForCurrentUser()
         {
-            if (UserWebPorxy != null)
-                return UserWebPorxy;
+            if (UserWebProxy != null)
+                return UserWebProxy;
             string proxyString = string.Empty;
             try
             {
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("[Info]Start get proxy.");
-                Process[] srPro = Process.GetProcessesByName("HPSF");
-                if (srPro.Length == 0)
+                Process[] processes = Process.GetProcessesByName("HPSF");
+                if (processes.Length == 0)
                 {
-                    srPro = Process.GetProcessesByName("WWAHost");
+                    processes = Process.GetProcessesByName("WWAHost");
                 }
-                if (srPro.Length == 0)
+                if (processes.Length == 0)
                 {
-                    srPro = Process.GetProcessesByName("backgroundTaskHost");
+                    processes = Process.GetProcessesByName("backgroundTaskHost");
                 }
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("[Info]After get processes.");
-                if (srPro.Length != 0)
+                if (processes.Length != 0)
                 {
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("[Info]HPSA process exist.");
-                    string processDis = ProcessAPI.GetSidFromPid(srPro[0].Id);
-                    if (!string.IsNullOrEmpty(processDis))
+                    string processSid = ProcessAPI.GetSidFromPid(processes[0].Id);
+                    if (!string.IsNullOrEmpty(processSid))
                     {
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("[Info]HPSA process dis=" + processDis);
+                            DebugLog.LogDebugMessage("[Info]HPSA process dis=" + processSid);
 
-                        string registryPath = processDis + @"\Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-                        Microsoft.Win32.RegistryKey mKey = Microsoft.Win32.Registry.Users.OpenSubKey(registryPath);
-                        if (mKey != null)
+                        string registryPath = processSid + @"\Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+                        Microsoft.Win32.RegistryKey settingsKey = Microsoft.Win32.Registry.Users.OpenSubKey(registryPath);
+                        if (settingsKey != null)
                         {
                             if (DebugLog.IsDebug)
                                 DebugLog.LogDebugMessage("[Info]Internet Settings is not null.");
-                            if (mKey.GetValue("ProxyEnable", "0").ToString() == "1")
+                            if (settingsKey.GetValue("ProxyEnable", "0").ToString() == "1")
                             {
                                 if (DebugLog.IsDebug)
                                     DebugLog.LogDebugMessage("[Info]proxyEnable=1.");
-                                proxyString = mKey.GetValue("ProxyServer", "").ToString();
+                                proxyString = settingsKey.GetValue("ProxyServer", "").ToString();
                                 try
                                 {
                                     Match match = Regex.Match(proxyString, @"http=.+?;");
@@ -144,7 +144,7 @@ namespace IXVEVO.SUDFClient.Common
                                 }
                                 catch { }
                             }
-                            mKey.Close();
+                            settingsKey.Close();
                         }
                     }
                 }
@@ -158,13 +158,13 @@ namespace IXVEVO.SUDFClient.Common
 
             if (DebugLog.IsDebug)
                 DebugLog.LogDebugMessage("[Info]proxyString= " + proxyString);
-            UserWebPorxy = proxyString;
-            return UserWebPorxy;
+            UserWebProxy = proxyString;
+            return UserWebProxy;
         }
 
         internal static void ClearWebProxy()
         {
-            UserWebPorxy = null;
+            UserWebProxy = null;
         }
 
         internal static string CallWebAPI(string requestData, string apiName, string cacheInfo, ref int timeCost, ref string resultCode)
@@ -178,41 +178,40 @@ namespace IXVEVO.SUDFClient.Common
                 if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("[Exception]Exception in CallWebAPI: " + e.Message);
             }
-            catch (Exception we)
+            catch (Exception ex)
             {
-                ErrorList.Add(we.Message);
+                ErrorList.Add(ex.Message);
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("[Exception]Exception in CallWebAPI: " + we.Message);
+                    DebugLog.LogDebugMessage("[Exception]Exception in CallWebAPI: " + ex.Message);
             }
 
             return null;
         }
         internal static bool HasMoreDiskSpace(double size)
         {
-            ManagementClass mclass = new ManagementClass("Win32_DiskPartition");
-            ManagementObjectCollection PI = mclass.GetInstances();
-            ManagementObjectSearcher query = new ManagementObjectSearcher();
-            ManagementObjectCollection queryCollection = null;
+            ManagementClass partitionClass = new ManagementClass("Win32_DiskPartition");
+            ManagementObjectCollection partitions = partitionClass.GetInstances();
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher();
+            ManagementObjectCollection logicalDisks = null;
             try
             {
                 String deviceId = "";
-                var diskOnC = Environment.GetEnvironmentVariable("windir").Substring(0, 1);
+                var systemDriveLetter = Environment.GetEnvironmentVariable("windir").Substring(0, 1);
 
-                foreach (ManagementObject mo in PI)
+                foreach (ManagementObject partition in partitions)
                 {
-                    deviceId = System.Convert.ToString(mo["Name"]);
+                    deviceId = System.Convert.ToString(partition["Name"]);
                     string stQuery = "ASSOCIATORS OF {Win32_DiskPartition.DeviceID='" + deviceId + "'} where AssocClass = Win32_LogicalDiskToPartition";
-                    ObjectQuery oq = new ObjectQuery(stQuery);
-                    query.Query = oq;
-                    if (queryCollection != null)
-                        queryCollection.Dispose();
-                    queryCollection = query.Get();
-                    foreach (ManagementObject mo1 in queryCollection)
+                    searcher.Query = new ObjectQuery(stQuery);
+                    if (logicalDisks != null)
+                        logicalDisks.Dispose();
+                    logicalDisks = searcher.Get();
+                    foreach (ManagementObject logicalDisk in logicalDisks)
                     {
-                        if (((string)(mo1["DeviceID"])).Contains(diskOnC))
+                        if (((string)(logicalDisk["DeviceID"])).Contains(systemDriveLetter))
                         {
 
-                            if (double.Parse(mo1["FreeSpace"].ToString()) > size * 2)
+                            if (double.Parse(logicalDisk["FreeSpace"].ToString()) > size * 2)
                             {
 
                                 return true;
@@ -233,11 +232,11 @@ namespace IXVEVO.SUDFClient.Common
             }
             finally
             {
-                query.Dispose();
-                if (queryCollection != null)
-                    queryCollection.Dispose();
-                mclass.Dispose();
-                PI.Dispose();
+                searcher.Dispose();
+                if (logicalDisks != null)
+                    logicalDisks.Dispose();
+                partitionClass.Dispose();
+                partitions.Dispose();
             
             }
         }
@@ -249,19 +248,19 @@ namespace IXVEVO.SUDFClient.Common
                 if (!NetworkInterface.GetIsNetworkAvailable())
                     return false;
 
-                foreach (var item in NetworkInterface.GetAllNetworkInterfaces())
+                foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    if (item.OperationalStatus != OperationalStatus.Up)
+                    if (adapter.OperationalStatus != OperationalStatus.Up)
                         continue;
 
-                    if (item.NetworkInterfaceType == NetworkInterfaceType.Loopback || item.NetworkInterfaceType == NetworkInterfaceType.Tunnel)
+                    if (adapter.NetworkInterfaceType == NetworkInterfaceType.Loopback || adapter.NetworkInterfaceType == NetworkInterfaceType.Tunnel)
                         continue;
 
                     //Filter out virtual NIC
-                    if (item.Description.ToLower().Contains("virtual") || item.Name.ToLower().Contains("virtual"))
+                    if (adapter.Description.ToLower().Contains("virtual") || adapter.Name.ToLower().Contains("virtual"))
                         continue;
                     //Filter out bluetooth
-                    if (item.Description.ToLower().Contains("bluetooth"))
+                    if (adapter.Description.ToLower().Contains("bluetooth"))
                         continue;
                         
                     return true;
@@ -287,7 +286,7 @@ namespace IXVEVO.SUDFClient.Common
                 HttpWebRequest webRequest = null;
                 CancellationTokenSource cts = new CancellationTokenSource();
                 CancellationToken ct = cts.Token;
-                var WebPostTask = System.Threading.Tasks.Task.Factory.StartNew(() =>
+                var webPostTask = System.Threading.Tasks.Task.Factory.StartNew(() =>
                 {
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("[Info]In WebPost, the retry=" + retry.ToString());
@@ -433,11 +432,11 @@ namespace IXVEVO.SUDFClient.Common
                             resultCode = "4";
                         }
                     }
-                    catch (Exception we)
+                    catch (Exception ex)
                     {
-                        ErrorList.Add(we.Message);
+                        ErrorList.Add(ex.Message);
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("[Exception]In WebPost " + we.Message);
+                            DebugLog.LogDebugMessage("[Exception]In WebPost " + ex.Message);
                         resultCode = "2";
                     }
                     finally
@@ -458,8 +457,8 @@ namespace IXVEVO.SUDFClient.Common
                 //web task setup
                 try
                 {
-                    const int t = 60000;
-                    if (!WebPostTask.Wait(t))
+                    const int webPostTimeout = 60000;
+                    if (!webPostTask.Wait(webPostTimeout))
                     {
                         cts.Cancel();
                         cts.Dispose();
@@ -469,7 +468,7 @@ namespace IXVEVO.SUDFClient.Common
                     }
                     else
                     {
-                        responseFromServer = WebPostTask.Result;
+                        responseFromServer = webPostTask.Result;
 
                         break;
                     }
@@ -508,22 +507,22 @@ namespace IXVEVO.SUDFClient.Common
         /// The query string that immediately follows the URI UNTOUCHED.
         /// </param>
         /// <returns>System.String.</returns>
-        private static string Sign(string hashedRequestPayload, string requestMethod, string apiName, string canonicalQueryString, string Host)
+        private static string Sign(string hashedRequestPayload, string requestMethod, string apiName, string canonicalQueryString, string host)
         {
             try
             {
                 //Get current time
-                DateTime t = DateTime.UtcNow;
+                DateTime now = DateTime.UtcNow;
                 string secretKey = "";
-                string dateStamp = t.ToString("yyyyMMdd");
-                string amzDate = t.ToString("yyyyMMddTHHmmss") + "Z";
+                string dateStamp = now.ToString("yyyyMMdd");
+                string amzDate = now.ToString("yyyyMMddTHHmmss") + "Z";
                 string credentialScope = string.Format("{0}/{1}/{2}/aws4_request", dateStamp, RegionName, ServiceName);
                 //Create canonical request
                 var canonicalRequestHeaders = new SortedDictionary<string, string>
             {
                 {"content-length", ContentLength},
                 {"content-type", ContentType},
-                {"host", Host},
+                {"host", host},
                 {"x-amz-date", amzDate},
                 {"x-api-key", SecureStringToString(DecryptEmbededApiKey())}
             };
@@ -686,45 +685,44 @@ namespace IXVEVO.SUDFClient.Common
                 if (stringPtr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocUnicode(stringPtr);
             }
         }
-        internal static ulong GetFileSizeFromServer(string RemoteFileUrl, out bool hasSSLError, bool validateSSL = false)
+        internal static ulong GetFileSizeFromServer(string remoteFileUrl, out bool hasSSLError, bool validateSSL = false)
         {
-            HttpWebRequest myFtpWebRequest = null;
+            HttpWebRequest webRequest = null;
 
             ulong fileSize = 0;
             hasSSLError = false;
             if (CheckNetworkAvailable())
             {
-                if (!string.IsNullOrEmpty(RemoteFileUrl))
+                if (!string.IsNullOrEmpty(remoteFileUrl))
                 {
                     try
                     {
                         if (DebugLog.IsDebug)
                             DebugLog.LogDebugMessage("[Info]Obtaining file size from server");
-                        myFtpWebRequest = (HttpWebRequest)WebRequest.Create(RemoteFileUrl.Replace("ftp://", "http://"));
+                        webRequest = (HttpWebRequest)WebRequest.Create(remoteFileUrl.Replace("ftp://", "http://"));
 
                         //Proxy for current user
                         string proxyString = GetIEProxyForCurrentUser();
                         if (!string.IsNullOrEmpty(proxyString))
                         {
-                            myFtpWebRequest.Proxy = new WebProxy(proxyString, true);
+                            webRequest.Proxy = new WebProxy(proxyString, true);
                         }
-                        myFtpWebRequest.Method = "HEAD";
-                        myFtpWebRequest.KeepAlive = false;
-                        myFtpWebRequest.Credentials = CredentialCache.DefaultCredentials;
-                        myFtpWebRequest.Timeout = Timeout;
+                        webRequest.Method = "HEAD";
+                        webRequest.KeepAlive = false;
+                        webRequest.Credentials = CredentialCache.DefaultCredentials;
+                        webRequest.Timeout = Timeout;
 
-                        System.Net.Cache.HttpRequestCachePolicy policy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
-                        myFtpWebRequest.CachePolicy = policy;
+                        webRequest.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
 
                         if (DebugLog.IsDebug)
                             DebugLog.LogDebugMessage("[Info]Timeout is set to: " + Timeout);
-                        if (validateSSL && RemoteFileUrl.ToLowerInvariant().StartsWith("https"))
+                        if (validateSSL && remoteFileUrl.ToLowerInvariant().StartsWith("https"))
                         {
-                            using (ServerCertificateValidationScope validationScope = new ServerCertificateValidationScope(myFtpWebRequest))
+                            using (ServerCertificateValidationScope validationScope = new ServerCertificateValidationScope(webRequest))
                             {
                                 if (DebugLog.IsDebug)
                                     DebugLog.LogDebugMessage("[Info]webRequest");
-                                using (HttpWebResponse response = (HttpWebResponse)myFtpWebRequest.GetResponse())
+                                using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
                                 {
                                     if (DebugLog.IsDebug)
                                         DebugLog.LogDebugMessage("[Info]end webRequest");
@@ -741,7 +739,7 @@ namespace IXVEVO.SUDFClient.Common
                         }
                         else
                         {
-                            using (HttpWebResponse response = (HttpWebResponse)myFtpWebRequest.GetResponse())
+                            using (HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse())
                             {
                                 if (response.ContentLength < 0)
                                 {
@@ -778,9 +776,9 @@ namespace IXVEVO.SUDFClient.Common
                 }
             }
 
-            if (myFtpWebRequest != null)
+            if (webRequest != null)
             {
-                myFtpWebRequest.Abort();
+                webRequest.Abort();
             }
 
             return fileSize;
