@@ -165,11 +165,11 @@ namespace IXVEVO.SUDFClient.Common
                 //This will snag the 401 and the 401.2 error codes
                 if (ex != null)
                 {
-                    System.Net.HttpWebResponse rp = (HttpWebResponse)ex.Response;
-                    if (rp != null)
+                    System.Net.HttpWebResponse response = (HttpWebResponse)ex.Response;
+                    if (response != null)
                     {
-                        _errorCode = ((Int32)rp.StatusCode).ToString();
-                        rp.Close();
+                        _errorCode = ((Int32)response.StatusCode).ToString();
+                        response.Close();
                     }
                 }
                 this._downloadStatus = DownloadStatusType.Failed;
@@ -297,17 +297,17 @@ namespace IXVEVO.SUDFClient.Common
 
                     if (updateProgress && transferred > 0)
                     {
-                        int _fileProgress = 0;
+                        int fileProgress = 0;
 
                         #region Progress
 
-                        _fileProgress = (int)(((transferred * 100) / _downloadSize));
+                        fileProgress = (int)(((transferred * 100) / _downloadSize));
 
                         #endregion
 
                         if (OnDownloadProgress != null)
                         {
-                            this.OnDownloadProgress(this, new DownloadProgress(transferred, _fileProgress));
+                            this.OnDownloadProgress(this, new DownloadProgress(transferred, fileProgress));
                         }
                     }
                 }
@@ -542,7 +542,7 @@ namespace IXVEVO.SUDFClient.Common
                     {
                         DebugLog.LogDebugMessage("[Info]Webclient Download URL = " + this._remoteFileUrl);
                     }
-                    System.Uri URL = new Uri(_remoteFileUrl);
+                    System.Uri downloadUri = new Uri(_remoteFileUrl);
 
                     _webclient = new WebClient();
 
@@ -554,7 +554,7 @@ namespace IXVEVO.SUDFClient.Common
 
                     _webclient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(OnFileDownloadProgressChanged);
                     _webclient.DownloadFileCompleted += new AsyncCompletedEventHandler(OnFileDownloadComplete);
-                    _webclient.DownloadFileAsync(URL, this._localfilePath);
+                    _webclient.DownloadFileAsync(downloadUri, this._localfilePath);
                     if (DebugLog.IsDebug)
                     {
                         DebugLog.LogDebugMessage("[Info]Start Webclient Download");
@@ -562,9 +562,9 @@ namespace IXVEVO.SUDFClient.Common
                 }
                 catch (WebException wex)
                 {
-                    var rp = (HttpWebResponse)wex.Response;
-                    _errorCode = rp.StatusCode.ToString();
-                    rp.Close();
+                    var response = (HttpWebResponse)wex.Response;
+                    _errorCode = response.StatusCode.ToString();
+                    response.Close();
                 }
                 catch (Exception ex)
                 {
@@ -599,17 +599,17 @@ namespace IXVEVO.SUDFClient.Common
             {
                 if (_transferType == 0)
                 {
-                    BG_JOB_STATE BITSStatus = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
-                    _BG_JOB_PROGRESS _downloadJobProgess = new _BG_JOB_PROGRESS();
+                    BG_JOB_STATE jobState = BG_JOB_STATE.BG_JOB_STATE_QUEUED;
+                    _BG_JOB_PROGRESS downloadJobProgress = new _BG_JOB_PROGRESS();
                     try
                     {
                         if (_downloadJob != null)
                         {
-                            _downloadJob.GetState(out BITSStatus);
+                            _downloadJob.GetState(out jobState);
                         }
                         else
                         {
-                            BITSStatus = _downloadStatus == DownloadStatusType.Cancelled ? BG_JOB_STATE.BG_JOB_STATE_CANCELLED : BG_JOB_STATE.BG_JOB_STATE_ERROR;
+                            jobState = _downloadStatus == DownloadStatusType.Cancelled ? BG_JOB_STATE.BG_JOB_STATE_CANCELLED : BG_JOB_STATE.BG_JOB_STATE_ERROR;
                         }
                             
                     }
@@ -622,18 +622,18 @@ namespace IXVEVO.SUDFClient.Common
                         _errorCount++;
                         if (_errorCount > 60)
                         {
-                            BITSStatus = BG_JOB_STATE.BG_JOB_STATE_ERROR;
+                            jobState = BG_JOB_STATE.BG_JOB_STATE_ERROR;
                         }
                     }
 
-                    bool ForceWebClient = false;
+                    bool fallBackToWebClient = false;
                     _eventCount++;
                     if (DebugLog.IsDebug && _eventCount % 60 == 0)
                     {
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("downloadState= " + BITSStatus);
+                            DebugLog.LogDebugMessage("downloadState= " + jobState);
                     }
-                    if (BITSStatus == BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
+                    if (jobState == BG_JOB_STATE.BG_JOB_STATE_CANCELLED)
                     {
                         _errorCode = "-2";
                             _downloadStatus  = DownloadStatusType.Cancelled;
@@ -641,13 +641,13 @@ namespace IXVEVO.SUDFClient.Common
                     }
                     else if (_downloadJob != null)
                     {                        
-                        switch (BITSStatus)
+                        switch (jobState)
                         {
                             case BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED:
                                 try
                                 {
-                                    _downloadJob.GetProgress(out _downloadJobProgess);
-                                    SetDownloadProgress(_downloadJobProgess.BytesTotal, _downloadJobProgess.BytesTotal, true);
+                                    _downloadJob.GetProgress(out downloadJobProgress);
+                                    SetDownloadProgress(downloadJobProgress.BytesTotal, downloadJobProgress.BytesTotal, true);
                                     _downloadJob.Complete();
                                     this._downloadStatus = DownloadStatusType.Downloaded;
                                 }
@@ -686,15 +686,15 @@ namespace IXVEVO.SUDFClient.Common
                                     {
                                         break;
                                     }
-                                    _downloadJob.GetProgress(out _downloadJobProgess);
-                                    this.SetDownloadProgress(_downloadJobProgess.BytesTotal, _downloadJobProgess.BytesTransferred, true);
+                                    _downloadJob.GetProgress(out downloadJobProgress);
+                                    this.SetDownloadProgress(downloadJobProgress.BytesTotal, downloadJobProgress.BytesTransferred, true);
 
-                                    int _retryWebClient = _isManual ? 360 : 720;
-                                    if (_BITSCount >= _retryWebClient && _downloadJobProgess.BytesTransferred <= 100)
+                                    int webClientThreshold = _isManual ? 360 : 720;
+                                    if (_BITSCount >= webClientThreshold && downloadJobProgress.BytesTransferred <= 100)
                                     {
                                         _forceWebClient = true;
                                         this._downloadJob.Cancel();
-                                        ForceWebClient = true;
+                                        fallBackToWebClient = true;
                                         if(DebugLog.IsDebug)
                                         {
                                             DebugLog.LogDebugMessage("[Info]Downloading without change for " + (_BITSCount/2));
@@ -705,12 +705,12 @@ namespace IXVEVO.SUDFClient.Common
                                 }
                             case BG_JOB_STATE.BG_JOB_STATE_QUEUED:
                                 {
-                                    int _retryWebClient = _isManual ? 360 : 720;
-                                    if (_BITSCount >= _retryWebClient && _downloadJobProgess.BytesTransferred <= 100)
+                                    int webClientThreshold = _isManual ? 360 : 720;
+                                    if (_BITSCount >= webClientThreshold && downloadJobProgress.BytesTransferred <= 100)
                                     {
                                         _forceWebClient = true;
                                         this._downloadJob.Cancel();
-                                        ForceWebClient = true;
+                                        fallBackToWebClient = true;
                                         if (DebugLog.IsDebug)
                                         {
                                             DebugLog.LogDebugMessage("[Info]Download job is canceled due to it is in BG_JOB_STATE_QUEUED status for a minute");
@@ -720,13 +720,13 @@ namespace IXVEVO.SUDFClient.Common
                                 }
                         }
                     }
-                    if (BITSStatus == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED || BITSStatus == BG_JOB_STATE.BG_JOB_STATE_ERROR || BITSStatus == BG_JOB_STATE.BG_JOB_STATE_CANCELLED || ForceWebClient)
+                    if (jobState == BG_JOB_STATE.BG_JOB_STATE_TRANSFERRED || jobState == BG_JOB_STATE.BG_JOB_STATE_ERROR || jobState == BG_JOB_STATE.BG_JOB_STATE_CANCELLED || fallBackToWebClient)
                     {
                         if (_downloadJob != null && DebugLog.IsDebug)
                         {
                             if (DebugLog.IsDebug)
                             {
-                                DebugLog.LogDebugMessage("[Info]Download job finished, downloadState=" + BITSStatus);
+                                DebugLog.LogDebugMessage("[Info]Download job finished, downloadState=" + jobState);
                             }
                             try
                             {
@@ -749,7 +749,7 @@ namespace IXVEVO.SUDFClient.Common
                             {
                             }
                         }
-                        if (BITSStatus == BG_JOB_STATE.BG_JOB_STATE_ERROR || _downloadStatus == DownloadStatusType.Failed || ForceWebClient)
+                        if (jobState == BG_JOB_STATE.BG_JOB_STATE_ERROR || _downloadStatus == DownloadStatusType.Failed || fallBackToWebClient)
                         {
                             if (_jobTimer != null)
                             {
@@ -795,12 +795,12 @@ namespace IXVEVO.SUDFClient.Common
         {
             if (this._downloadStatus != DownloadStatusType.Failed)
             {
-                IBackgroundCopyError errorCode;
-                _downloadJob.GetError(out errorCode);
+                IBackgroundCopyError copyError;
+                _downloadJob.GetError(out copyError);
                 BG_ERROR_CONTEXT ctx;
-                Int32 _errorCode_tmp;
-                errorCode.GetError(out ctx, out _errorCode_tmp);
-                _errorCode = _errorCode_tmp.ToString();
+                Int32 errorCodeValue;
+                copyError.GetError(out ctx, out errorCodeValue);
+                _errorCode = errorCodeValue.ToString();
             }
         }
 
@@ -820,14 +820,14 @@ namespace IXVEVO.SUDFClient.Common
                 }
             }
             #endregion
-            FileInfo fi = null;
+            FileInfo fileInfo = null;
             waitCount = 0;
             do
             {
                 try
                 {
                     //get an instance of the fileinfo object to get the file length, date/time
-                    fi = new FileInfo(this._localfilePath);
+                    fileInfo = new FileInfo(this._localfilePath);
                     break;
                 }
                 catch
@@ -838,7 +838,7 @@ namespace IXVEVO.SUDFClient.Common
                 waitCount++;
             } while (waitCount <= 300);
 
-            return fi;
+            return fileInfo;
         }
 
         /// <summary>
@@ -852,8 +852,8 @@ namespace IXVEVO.SUDFClient.Common
         {
             try
             {
-                StreamWriter fs = new StreamWriter(filePath, true);
-                fs.Close();
+                StreamWriter writer = new StreamWriter(filePath, true);
+                writer.Close();
                 return true;
             }
             catch
@@ -875,23 +875,23 @@ namespace IXVEVO.SUDFClient.Common
                 }
                 else
                 {
-                    FileInfo fileInfoObj = GetFileInfo();
+                    FileInfo fileInfo = GetFileInfo();
                     //Remove the file.
-                    AttemptToDeleteFile(fileInfoObj);
+                    AttemptToDeleteFile(fileInfo);
                 }
             }
             return isValid;
         }
 
-        private void AttemptToDeleteFile(FileInfo fileInfoObj)
+        private void AttemptToDeleteFile(FileInfo fileInfo)
         {
             int waitCount = 0;
             do
             {
                 try
                 {
-                    fileInfoObj.Attributes = FileAttributes.Normal;
-                    fileInfoObj.Delete();
+                    fileInfo.Attributes = FileAttributes.Normal;
+                    fileInfo.Delete();
                     
                     while (File.Exists(this._localfilePath))
                     {
@@ -901,7 +901,7 @@ namespace IXVEVO.SUDFClient.Common
 
                     if (DebugLog.IsDebug)
                     {
-                        DebugLog.LogDebugMessage("[Info]File deleted: " + fileInfoObj.Name);
+                        DebugLog.LogDebugMessage("[Info]File deleted: " + fileInfo.Name);
                     }
                     break;
                 }
