@@ -39,10 +39,10 @@ namespace IXVEVO.SUDFClient.Task
           DebugLog.LogDebugMessage("[Message]Cancel SUDF message detect task.", DebugLog.IndentType.None);
         this._isCancelled = true;
         this.CloseTimer();
-        ScanCompletedEventArgs e = new ScanCompletedEventArgs((Exception) null, this._isCancelled, (object) null);
+        ScanCompletedEventArgs e = new ScanCompletedEventArgs(null, this._isCancelled, null);
         if (this.RunCompleted == null)
           return;
-        this.RunCompleted((object) this, e);
+        this.RunCompleted(this, e);
       }
     }
 
@@ -55,65 +55,65 @@ namespace IXVEVO.SUDFClient.Task
       this._runningDetections = new List<string>();
       CustomScanParams customScanParams = scanParams as CustomScanParams;
       this.ReportProgressChanged("Start detect SUDF messages.", 0);
-      Exception ex = (Exception) null;
+      Exception error = null;
       try
       {
         if (customScanParams != null)
         {
-          FileLoadResult flr = FileLoadResult.Successful;
-          GetMessagesResponse messagesResponse = FileHelper.LoadJsonFile<GetMessagesResponse>(System.IO.Path.Combine(SharedCommon.ProgramDataDeviceDirectory, "MessagesMeta.json"), out flr);
-          if (flr == FileLoadResult.NotExist)
+          FileLoadResult fileLoadResult = FileLoadResult.Successful;
+          GetMessagesResponse messagesResponse = FileHelper.LoadJsonFile<GetMessagesResponse>(System.IO.Path.Combine(SharedCommon.ProgramDataDeviceDirectory, "MessagesMeta.json"), out fileLoadResult);
+          if (fileLoadResult == FileLoadResult.NotExist)
             Session.Instance.Error.Add("M_8");
-          if (flr == FileLoadResult.LoadFailed)
+          if (fileLoadResult == FileLoadResult.LoadFailed)
             Session.Instance.Error.Add("M_9");
           if (messagesResponse != null)
           {
             this._timeOutTimer = new System.Timers.Timer();
-            this._timeOutTimer.Interval = (double) (SharedCommon.ScanMode == ScanModeEnum.Manual ? 300000 : 600000);
+            this._timeOutTimer.Interval = SharedCommon.ScanMode == ScanModeEnum.Manual ? 300000 : 600000;
             this._timeOutTimer.Elapsed += new ElapsedEventHandler(this._timeOutTimer_Elapsed);
             this._timeOutTimer.Start();
             if (DebugLog.IsDebug)
-              DebugLog.LogDebugMessage("[Message]Set Detection timeout: " + (object) this._timeOutTimer.Interval, DebugLog.IndentType.None);
-            List<SUDFMessage> SUDFLibraryList = messagesResponse.Messages.FindAll((Predicate<SUDFMessage>) (o => !SharedCommon.IsCommonResource(o)));
+              DebugLog.LogDebugMessage("[Message]Set Detection timeout: " + this._timeOutTimer.Interval, DebugLog.IndentType.None);
+            List<SUDFMessage> messageLibrary = messagesResponse.Messages.FindAll(o => !SharedCommon.IsCommonResource(o));
             if (customScanParams.GUIDList == null)
             {
-              this._totalCount = SUDFLibraryList.Count;
-              this.DetectAllMessagesAsync(SUDFLibraryList);
+              this._totalCount = messageLibrary.Count;
+              this.DetectAllMessagesAsync(messageLibrary);
             }
             else
             {
               this._totalCount = customScanParams.GUIDList.Count;
-              this.DetectMessageByGUID(SUDFLibraryList, customScanParams.GUIDList);
+              this.DetectMessageByGUID(messageLibrary, customScanParams.GUIDList);
             }
           }
           else
-            ex = new Exception("Messages content is empty.");
+            error = new Exception("Messages content is empty.");
         }
         else
-          ex = new Exception("Detect SUDF messages param error.");
+          error = new Exception("Detect SUDF messages param error.");
       }
-      catch (Exception ex1)
+      catch (Exception ex)
       {
-        Session.Instance.Error.Add(string.Format("M_17:{0}", (object) ex1.Message));
+        Session.Instance.Error.Add(string.Format("M_17:{0}", ex.Message));
         if (DebugLog.IsDebug)
-          DebugLog.LogDebugMessage("Detection SUDF messages failed: " + ex1.Message, DebugLog.IndentType.None);
+          DebugLog.LogDebugMessage("Detection SUDF messages failed: " + ex.Message, DebugLog.IndentType.None);
         if (DebugLog.IsDebug)
-          DebugLog.LogDebugMessage("Detection SUDF messages failed: " + ex1.StackTrace, DebugLog.IndentType.None);
-        ex = new Exception("Detection SUDF messages failed.", ex1);
+          DebugLog.LogDebugMessage("Detection SUDF messages failed: " + ex.StackTrace, DebugLog.IndentType.None);
+        error = new Exception("Detection SUDF messages failed.", ex);
       }
-      if (ex == null)
+      if (error == null)
         return;
       this.CloseTimer();
       lock (DetectSUDFMessageTask._objLock)
       {
-        this._error = ex;
+        this._error = error;
         if (DebugLog.IsDebug)
-          DebugLog.LogDebugMessage("[Message]Error in detect SUDF message task is " + ex.Message, DebugLog.IndentType.None);
+          DebugLog.LogDebugMessage("[Message]Error in detect SUDF message task is " + error.Message, DebugLog.IndentType.None);
         if (DebugLog.IsDebug)
           DebugLog.LogDebugMessage("[Message]Detect SUDF message task finished", DebugLog.IndentType.None);
-        ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult);
+        ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult);
         if (this.RunCompleted != null)
-          this.RunCompleted((object) this, completedEventArgs);
+          this.RunCompleted(this, completedEventArgs);
         this._isRunning = false;
       }
     }
@@ -127,10 +127,10 @@ namespace IXVEVO.SUDFClient.Task
         foreach (string runningDetection in this._runningDetections)
           ProcessHelper.KillProcess(System.IO.Path.Combine(SharedCommon.SUDFDirectory, runningDetection), false);
         this._error = new Exception("Detetion timeout.");
-        ScanCompletedEventArgs e1 = new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult);
+        ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult);
         Session.Instance.MsgCount = this._detectionResult.Count.ToString();
         if (this.RunCompleted != null)
-          this.RunCompleted((object) this, e1);
+          this.RunCompleted(this, completedEventArgs);
         this.CloseTimer();
       }
       catch
@@ -146,7 +146,7 @@ namespace IXVEVO.SUDFClient.Task
           return;
         this._timeOutTimer.Stop();
         this._timeOutTimer.Dispose();
-        this._timeOutTimer = (System.Timers.Timer) null;
+        this._timeOutTimer = null;
       }
     }
 
@@ -155,64 +155,64 @@ namespace IXVEVO.SUDFClient.Task
       if (DebugLog.IsDebug)
         DebugLog.LogDebugMessage("[Message]Start detecting all messages.", DebugLog.IndentType.None);
 
-      int num = SharedCommon.ProcessorCount == 0 ? 10 : SharedCommon.ProcessorCount;
+      int batchSize = SharedCommon.ProcessorCount == 0 ? 10 : SharedCommon.ProcessorCount;
 
       if (messageLibrary != null && messageLibrary.Count > 0)
       {
         this._currentIndex = 1;
-        int num1 = num > messageLibrary.Count ? 1 : ((messageLibrary.Count - 1) / num) + 1;
+        int batchCount = batchSize > messageLibrary.Count ? 1 : ((messageLibrary.Count - 1) / batchSize) + 1;
         if (DebugLog.IsDebug)
           DebugLog.LogDebugMessage(("[Message]" + messageLibrary.Count + " need detect."), DebugLog.IndentType.None);
-        for (int index = 0; index < num1; ++index)
+        for (int index = 0; index < batchCount; ++index)
         {
           if (DebugLog.IsDebug)
-            DebugLog.LogDebugMessage("[Message]" + (object) index + "/" + num1, DebugLog.IndentType.None);
+            DebugLog.LogDebugMessage("[Message]" + index + "/" + batchCount, DebugLog.IndentType.None);
           List<System.Threading.Tasks.Task> taskList = new List<System.Threading.Tasks.Task>();
           List<string> runningDetections = new List<string>();
-          List < IXVEVO.SUDFClient.ScanResult.SUDFMessageResult > detectResult = new List<SUDFMessageResult>();
-          for (int j = 0; j < num; ++j)
+          List<SUDFMessageResult> detectResult = new List<SUDFMessageResult>();
+          for (int j = 0; j < batchSize; ++j)
           {
             if (this._isCancelled)
               break;
-            int currentIndex = index * num + j + 1;
+            int currentIndex = index * batchSize + j + 1;
             int slot = j;
             if (DebugLog.IsDebug)
-              DebugLog.LogDebugMessage("[Message]" + (object) currentIndex + " is detecting.", DebugLog.IndentType.None);
+              DebugLog.LogDebugMessage("[Message]" + currentIndex + " is detecting.", DebugLog.IndentType.None);
             if (currentIndex <= messageLibrary.Count)
             {
               try
               {
                 SUDFMessage message = messageLibrary[currentIndex - 1];
-                string str = System.IO.Path.Combine(SharedCommon.SUDFDirectory, message.DetectExe);
-                if (!File.Exists(str) || !FileHelper.VerifySignature(str) || !FileHelper.IsValidFile(str))
+                string detectExePath = System.IO.Path.Combine(SharedCommon.SUDFDirectory, message.DetectExe);
+                if (!File.Exists(detectExePath) || !FileHelper.VerifySignature(detectExePath) || !FileHelper.IsValidFile(detectExePath))
                 {
                   if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage(string.Format("[Message]Detector_DetectionCompleted: {0} of {1}", (object)currentIndex, (object)this._totalCount), DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage(string.Format("[Message]Detector_DetectionCompleted: {0} of {1}", currentIndex, this._totalCount), DebugLog.IndentType.None);
                   this.ReportProgressChanged(message.Title, currentIndex * 100 / this._totalCount);
                     continue;
                 }
 
                 runningDetections.Add(message.DetectExe);
-                taskList.Add(System.Threading.Tasks.Task.Factory.StartNew((Action<object>) (messageObj =>
+                taskList.Add(System.Threading.Tasks.Task.Factory.StartNew(messageObj =>
                 {
                   try
                   {
-                    Thread.Sleep(TimeSpan.FromMilliseconds((double) (50 * slot)));
-                    SUDFMessage message1 = messageObj as SUDFMessage;
+                    Thread.Sleep(TimeSpan.FromMilliseconds(50 * slot));
+                    SUDFMessage messageToDetect = messageObj as SUDFMessage;
                     MessageDetector messageDetector = new MessageDetector();
-                    DetedtionResult detedtionResult = messageDetector.ValidateSUDFMessageAsync(message1);
-                    if (detedtionResult == DetedtionResult.Pass)
+                    DetedtionResult detectionResult = messageDetector.ValidateSUDFMessageAsync(messageToDetect);
+                    if (detectionResult == DetedtionResult.Pass)
                     {
                       if (DebugLog.IsDebug)
-                        DebugLog.LogDebugMessage("[Message]Add detect result " + message1.Title, DebugLog.IndentType.None);
+                        DebugLog.LogDebugMessage("[Message]Add detect result " + messageToDetect.Title, DebugLog.IndentType.None);
                       lock (DetectSUDFMessageTask._objLock)
-                        detectResult.Add((IXVEVO.SUDFClient.ScanResult.SUDFMessageResult)new SUDFMessageResult(message1));
+                        detectResult.Add(new SUDFMessageResult(messageToDetect));
                     }
-                    else if (detedtionResult == DetedtionResult.Exception)
+                    else if (detectionResult == DetedtionResult.Exception)
                       this._hasDetectionException = true;
                     if (DebugLog.IsDebug)
-                      DebugLog.LogDebugMessage(string.Format("[Message]Detector_DetectionCompleted: {0} of {1}", (object) currentIndex, (object) this._totalCount), DebugLog.IndentType.None);
-                    this.ReportProgressChanged(message1.Title, currentIndex * 100 / this._totalCount);
+                      DebugLog.LogDebugMessage(string.Format("[Message]Detector_DetectionCompleted: {0} of {1}", currentIndex, this._totalCount), DebugLog.IndentType.None);
+                    this.ReportProgressChanged(messageToDetect.Title, currentIndex * 100 / this._totalCount);
                   }
                   catch (Exception ex)
                   {
@@ -220,7 +220,7 @@ namespace IXVEVO.SUDFClient.Task
                       return;
                     DebugLog.LogDebugMessage("[Message]Exception when run detection task: " + ex.Message, DebugLog.IndentType.None);
                   }
-                }), (object) message, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning));
+                }, message, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning));
               }
               catch (Exception ex)
               {
@@ -242,22 +242,22 @@ namespace IXVEVO.SUDFClient.Task
               }
               catch (AggregateException ae)
               {
-                ae.Handle((Func<Exception, bool>) (x =>
+                ae.Handle(x =>
                 {
                   if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("[Message]Exception when run scan taskList task: " + ae.Message, DebugLog.IndentType.None);
                   if (DebugLog.IsDebug)
                     DebugLog.LogDebugMessage("[Message]" + ae.StackTrace, DebugLog.IndentType.None);
                   return true;
-                }));
+                });
               }
-              this._detectionResult.AddRange((IEnumerable<IScanResult>) detectResult);
+              this._detectionResult.AddRange(detectResult);
               if (!result)
               {
-                foreach (string str in runningDetections)
+                foreach (string detectExe in runningDetections)
                 {
-                  if (!string.IsNullOrEmpty(str))
-                    ProcessHelper.KillProcess(System.IO.Path.Combine(SharedCommon.SUDFDirectory, str), false);
+                  if (!string.IsNullOrEmpty(detectExe))
+                    ProcessHelper.KillProcess(System.IO.Path.Combine(SharedCommon.SUDFDirectory, detectExe), false);
                 }
               }
             }
@@ -277,11 +277,11 @@ namespace IXVEVO.SUDFClient.Task
           Session.Instance.Error.Add("M_1");
         if (DebugLog.IsDebug)
           DebugLog.LogDebugMessage("[Message]Detect SUDF message task finished", DebugLog.IndentType.None);
-        ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult);
+        ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult);
         Session.Instance.MsgCount = this._detectionResult.Count.ToString();
         if (this.RunCompleted == null || this._isCancelled)
           return;
-        this.RunCompleted((object) this, completedEventArgs);
+        this.RunCompleted(this, completedEventArgs);
       }
       else
       {
@@ -289,7 +289,7 @@ namespace IXVEVO.SUDFClient.Task
           DebugLog.LogDebugMessage("[Message]No messages need to be detected.", DebugLog.IndentType.None);
         this._isRunning = false;
         this.CloseTimer();
-        this.RunCompleted?.Invoke((object) this, new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult));
+        this.RunCompleted?.Invoke(this, new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult));
       }
     }
 
@@ -308,28 +308,28 @@ namespace IXVEVO.SUDFClient.Task
           MessageDetector detector = new MessageDetector();
           if (DebugLog.IsDebug)
             DebugLog.LogDebugMessage("[Message]Guid=" + guid, DebugLog.IndentType.None);
-          SUDFMessage message = messageLibrary.Find((Predicate<SUDFMessage>) (o => o.Guid.Equals(guid, StringComparison.InvariantCultureIgnoreCase)));
+          SUDFMessage message = messageLibrary.Find(o => o.Guid.Equals(guid, StringComparison.InvariantCultureIgnoreCase));
           if (message == null)
             continue;
-          taskList.Add(System.Threading.Tasks.Task.Run((Action) (() =>
+          taskList.Add(System.Threading.Tasks.Task.Run(() =>
           {
-            DetedtionResult detedtionResult = detector.ValidateSUDFMessageAsync(message);
+            DetedtionResult detectionResult = detector.ValidateSUDFMessageAsync(message);
             lock (DetectSUDFMessageTask._objLock)
               this._runningDetections.Remove(message.DetectExe);
-            if (detedtionResult == DetedtionResult.Pass)
+            if (detectionResult == DetedtionResult.Pass)
             {
               if (DebugLog.IsDebug)
                 DebugLog.LogDebugMessage("[Message]Add detect result " + message.Title, DebugLog.IndentType.None);
               lock (DetectSUDFMessageTask._objLock)
-                this._detectionResult.Add((IScanResult) new SUDFMessageResult(message));
+                this._detectionResult.Add(new SUDFMessageResult(message));
             }
             else
             {
-              if (detedtionResult != DetedtionResult.Exception)
+              if (detectionResult != DetedtionResult.Exception)
                 return;
               this._hasDetectionException = true;
             }
-          })));
+          }));
         }
         System.Threading.Tasks.Task.WaitAll(taskList.ToArray(), 60000);
         this._isRunning = false;
@@ -339,11 +339,11 @@ namespace IXVEVO.SUDFClient.Task
           Session.Instance.Error.Add("M_1");
         if (DebugLog.IsDebug)
           DebugLog.LogDebugMessage("[Message]Detect SUDF message task finished", DebugLog.IndentType.None);
-        ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult);
+        ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult);
         Session.Instance.MsgCount = this._detectionResult.Count.ToString();
         if (this.RunCompleted == null || this._isCancelled)
           return;
-        this.RunCompleted((object) this, completedEventArgs);
+        this.RunCompleted(this, completedEventArgs);
       }
       else
       {
@@ -351,7 +351,7 @@ namespace IXVEVO.SUDFClient.Task
           DebugLog.LogDebugMessage("[Message]No message need to be detected.", DebugLog.IndentType.None);
         this._isRunning = false;
         this.CloseTimer();
-        this.RunCompleted?.Invoke((object) this, new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult));
+        this.RunCompleted?.Invoke(this, new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult));
       }
     }
 
@@ -366,12 +366,12 @@ namespace IXVEVO.SUDFClient.Task
         {
           if (DebugLog.IsDebug)
             DebugLog.LogDebugMessage("[Message]Add detect result " + e.Message.Title, DebugLog.IndentType.None);
-          this._detectionResult.Add((IScanResult) new SUDFMessageResult(e.Message));
+          this._detectionResult.Add(new SUDFMessageResult(e.Message));
         }
         else if (e.Result == DetedtionResult.Exception)
           this._hasDetectionException = true;
         if (DebugLog.IsDebug)
-          DebugLog.LogDebugMessage(string.Format("[Message]Detector_DetectionCompleted: {0} of {1}", (object) this._currentIndex, (object) this._totalCount), DebugLog.IndentType.None);
+          DebugLog.LogDebugMessage(string.Format("[Message]Detector_DetectionCompleted: {0} of {1}", this._currentIndex, this._totalCount), DebugLog.IndentType.None);
         this.ReportProgressChanged(e.Message.Title, this._currentIndex * 100 / this._totalCount);
         if (this._currentIndex == this._totalCount)
         {
@@ -382,10 +382,10 @@ namespace IXVEVO.SUDFClient.Task
             Session.Instance.Error.Add("M_1");
           if (DebugLog.IsDebug)
             DebugLog.LogDebugMessage("[Message]Detect SUDF message task finished", DebugLog.IndentType.None);
-          ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, (object) this._detectionResult);
+          ScanCompletedEventArgs completedEventArgs = new ScanCompletedEventArgs(this._error, this._isCancelled, this._detectionResult);
           Session.Instance.MsgCount = this._detectionResult.Count.ToString();
           if (this.RunCompleted != null)
-            this.RunCompleted((object) this, completedEventArgs);
+            this.RunCompleted(this, completedEventArgs);
         }
         ++this._currentIndex;
       }
@@ -393,10 +393,10 @@ namespace IXVEVO.SUDFClient.Task
 
     private void ReportProgressChanged(string details, int progressPercentage)
     {
-      ScanProgressChangedEventArgs e = new ScanProgressChangedEventArgs(details, progressPercentage, (object) null);
+      ScanProgressChangedEventArgs e = new ScanProgressChangedEventArgs(details, progressPercentage, null);
       if (this.RunProgressChanged == null)
         return;
-      this.RunProgressChanged((object) this, e);
+      this.RunProgressChanged(this, e);
     }
   }
 }

@@ -68,7 +68,7 @@ namespace IXVEVO.SUDFClient.Task
             _isRunning = true;
             Exception error = null;
             ReportProgressChanged("Start download SUDF resources files.", 0);
-            List<SUDFMessageDownloadResource> needDownloadList = null;
+            List<SUDFMessageDownloadResource> noNeedDownloadList = null;
             List<SUDFMessageDownloadResource> downloadedList = new List<SUDFMessageDownloadResource>();
 
             try
@@ -76,9 +76,9 @@ namespace IXVEVO.SUDFClient.Task
                 FileLoadResult loadFileResult = FileLoadResult.Successful;
                 GetMessagesResponse getMessageResponse = FileHelper.LoadJsonFile<GetMessagesResponse>(Path.Combine(SharedCommon.ProgramDataDeviceDirectory, "MessagesMeta.json"), ref loadFileResult);
 
-                object value = RegistryHelper.GetLMSoftwareKeyValue("IXVEVO\\HPActiveSupport\\HPHC", "LastRun");
-                List<SUDFMessageDownloadResource> downloadedResource = value == null || value != null && string.IsNullOrEmpty(value.ToString()) ? new List<SUDFMessageDownloadResource>() : FileHelper.LoadJsonFile<List<SUDFMessageDownloadResource>>(Path.Combine(SharedCommon.ProgramDataDeviceDirectory, "DownloadedResource.json"), ref loadFileResult);
-                List<SUDFMessageDownloadResource> downloadList = this.GetDownloadList(downloadedResource, getMessageResponse, out needDownloadList);
+                object lastRunValue = RegistryHelper.GetLMSoftwareKeyValue("IXVEVO\\HPActiveSupport\\HPHC", "LastRun");
+                List<SUDFMessageDownloadResource> downloadedResource = lastRunValue == null || lastRunValue != null && string.IsNullOrEmpty(lastRunValue.ToString()) ? new List<SUDFMessageDownloadResource>() : FileHelper.LoadJsonFile<List<SUDFMessageDownloadResource>>(Path.Combine(SharedCommon.ProgramDataDeviceDirectory, "DownloadedResource.json"), ref loadFileResult);
+                List<SUDFMessageDownloadResource> downloadList = this.GetDownloadList(downloadedResource, getMessageResponse, out noNeedDownloadList);
                 int count = downloadList.Count;
                 int i = 1;
 
@@ -239,7 +239,7 @@ namespace IXVEVO.SUDFClient.Task
                         }
                         catch (AggregateException e)
                         {
-                            e.Handle((Exception x) =>
+                            e.Handle(x =>
                             {
                                 if (DebugLog.IsDebug)
                                 {
@@ -275,11 +275,11 @@ namespace IXVEVO.SUDFClient.Task
                     }
 
                     newDownloadResource.AddRange(downloadedList);
-                    newDownloadResource.AddRange(needDownloadList);
+                    newDownloadResource.AddRange(noNeedDownloadList);
                 }
                 else
                 {
-                    newDownloadResource.AddRange(needDownloadList);
+                    newDownloadResource.AddRange(noNeedDownloadList);
                 }
 
                 if (DebugLog.IsDebug)
@@ -298,11 +298,11 @@ namespace IXVEVO.SUDFClient.Task
                 }
 
                 error = new Exception("Download SUDF messages resource failed.", exception);
-                if (needDownloadList != null)
+                if (noNeedDownloadList != null)
                 {
                     List<SUDFMessageDownloadResource> needSaveList = new List<SUDFMessageDownloadResource>();
                     needSaveList.AddRange(downloadedList);
-                    needSaveList.AddRange(needDownloadList);
+                    needSaveList.AddRange(noNeedDownloadList);
                     FileHelper.SaveFile(SerializeUtil.Serialize(needSaveList), SharedCommon.ProgramDataDeviceDirectory, "DownloadedResource.json");
                 }
             }
@@ -394,8 +394,8 @@ namespace IXVEVO.SUDFClient.Task
                                 DebugLog.LogDebugMessage("[Message]Found the message in DownloadedResource", DebugLog.IndentType.None);
                             }
 
-                            string signtureVerifyPath = Path.Combine(SharedCommon.SUDFDirectory, currentMessage.DetectExe);
-                            if (currentMessage.Version > previousResourceMessageItem.Version || (!SharedCommon.IsCommonResource(currentMessage) && !FileHelper.VerifySignature(signtureVerifyPath)))
+                            string signatureVerifyPath = Path.Combine(SharedCommon.SUDFDirectory, currentMessage.DetectExe);
+                            if (currentMessage.Version > previousResourceMessageItem.Version || (!SharedCommon.IsCommonResource(currentMessage) && !FileHelper.VerifySignature(signatureVerifyPath)))
                             {
                                 if (DebugLog.IsDebug)
                                 {
