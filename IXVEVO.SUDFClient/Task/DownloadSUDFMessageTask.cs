@@ -86,7 +86,7 @@ namespace IXVEVO.SUDFClient.Task
                     // Build query parameters
                     GetMessagesRequest request = new GetMessagesRequest();
 
-                    request.UseCase = request.UseCase = SharedCommon.GetUseCaseOverride(ScanTypeEnum.Message);
+                    request.UseCase = SharedCommon.GetUseCaseOverride(ScanTypeEnum.Message);
 
                     if (!string.IsNullOrEmpty(scanParamObj.ProductLine))
                     {
